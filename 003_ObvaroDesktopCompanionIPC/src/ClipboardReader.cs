@@ -4,7 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
-using Obvaro.Desktop.Companion.Utils.Logger;
+using static Obvaro.Desktop.Companion.Utils.Logger;
 
 using static Obvaro.Desktop.Companion.IPC.ClipboardFormats;
 
@@ -303,7 +303,7 @@ internal static class ClipboardReader
         var result = new List<ClipboardExternalFile>();
         var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
         {
-            cfFormat = CF_HDROP,
+            cfFormat = (short)CF_HDROP,
             dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
             lindex   = -1,
             ptd      = IntPtr.Zero,

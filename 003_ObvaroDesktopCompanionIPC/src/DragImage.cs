@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using static Obvaro.Desktop.Companion.Utils.Logger.Log;
+using static Obvaro.Desktop.Companion.Utils.Logger;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace Obvaro.Desktop.Companion.IPC;
@@ -171,13 +171,13 @@ internal static class DragImage
                 Type.GetTypeFromCLSID(CLSID_DragDropHelper)!)!;
             helper.InitializeFromBitmap(ref image, dataObject);
 
-            Verbose($"DragImage: attached {devW}x{devH} drag image (count={count})");
+            Log.Verbose($"DragImage: attached {devW}x{devH} drag image (count={count})");
         }
         catch (Exception ex)
         {
             // Any failure only costs the picture; the drag itself still proceeds with the default
             // image.
-            Error($"DragImage.TrySet failed (continuing without image): {ex}", ex);
+            Log.Error($"DragImage.TrySet failed (continuing without image): {ex}", ex);
         }
     }
 

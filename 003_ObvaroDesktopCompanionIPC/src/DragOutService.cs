@@ -5,14 +5,12 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Obvaro.Desktop.Companion.Utils;
-using Obvaro.Desktop.Companion.Utils.Endpoint;
-using Obvaro.Desktop.Companion.Utils.IPC;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
-using static Obvaro.Desktop.Companion.Utils.Logger.Log;
+using static Obvaro.Desktop.Companion.Utils.Logger;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace Obvaro.Desktop.Companion.IPC;
@@ -66,7 +64,7 @@ public static class DragOutService {
         }
         catch (Exception ex)
         {
-            Error("DragOutService: invalid payload JSON: " + ex.Message);
+            Log.Error("DragOutService: invalid payload JSON: " + ex.Message);
             // Every failure path reports "none" so the page sees a drag with no effect rather than
             // an error.
             return "none";
@@ -74,11 +72,11 @@ public static class DragOutService {
 
         if (payload is null || payload.Items.Count == 0)
         {
-            Info("DragOutService: empty payload — nothing to drag");
+            Log.Info("DragOutService: empty payload — nothing to drag");
             return "none";
         }
 
-        Info($"DragOutService: StartDrag requested ({payload.Items.Count} item(s), op={payload.Operation})");
+        Log.Info($"DragOutService: StartDrag requested ({payload.Items.Count} item(s), op={payload.Operation})");
 
         ClipboardBridge bridge;
         try
@@ -87,7 +85,7 @@ public static class DragOutService {
         }
         catch (Exception ex)
         {
-            Error("DragOutService: failed to build drag data object: " + ex.Message, ex);
+            Log.Error("DragOutService: failed to build drag data object: " + ex.Message, ex);
             return "none";
         }
 
@@ -103,7 +101,7 @@ public static class DragOutService {
             ClipboardFormats.DropEffect.Move => "move",
             _ => "none"
         };
-        Info($"DragOutService: drag finished, performed={result}");
+        Log.Info($"DragOutService: drag finished, performed={result}");
         return result;
     }
 
@@ -129,15 +127,15 @@ public static class DragOutService {
                 // keys the picture to that object.
                 DragImage.TrySet(wrapper, fileNames);
 
-                Info("DragOutService: entering DoDragDrop");
+                Log.Info("DragOutService: entering DoDragDrop");
                 var hr = DoDragDrop(wrapper, dropSource, allowedEffects, out var effect);
                 var performed = (ClipboardFormats.DropEffect)(uint)effect;
-                Info($"DragOutService: DoDragDrop hr=0x{hr:X8} effect={performed}");
+                Log.Info($"DragOutService: DoDragDrop hr=0x{hr:X8} effect={performed}");
                 tcs.SetResult(performed);
             }
             catch (Exception ex)
             {
-                Error("DragOutService: DoDragDrop threw: " + ex.Message, ex);
+                Log.Error("DragOutService: DoDragDrop threw: " + ex.Message, ex);
                 tcs.SetResult(ClipboardFormats.DropEffect.None);
             }
             finally
@@ -166,7 +164,7 @@ public static class DragOutService {
         }
         catch (Exception ex)
         {
-            Verbose("DragOutService.PostDragEnd failed: " + ex.Message);
+            Log.Verbose("DragOutService.PostDragEnd failed: " + ex.Message);
         }
     }
 
@@ -248,7 +246,7 @@ public class EPClipboard : IEndPoint
         }
         catch (JsonException ex)
         {
-            Error("EPClipboard: invalid JSON body: " + ex.Message);
+            Log.Error("EPClipboard: invalid JSON body: " + ex.Message);
             return Results.BadRequest(new { error = "Invalid JSON body" });
         }
 
@@ -263,7 +261,7 @@ public class EPClipboard : IEndPoint
         }
         catch (Exception ex)
         {
-            Error("EPClipboard: failed to build clipboard data object: " + ex.Message, ex);
+            Log.Error("EPClipboard: failed to build clipboard data object: " + ex.Message, ex);
             return Results.Json(new { ok = false, error = ex.Message }, statusCode: 500);
         }
 
@@ -272,9 +270,9 @@ public class EPClipboard : IEndPoint
         {
             try
             {
-                Info($"EPClipboard: thread={Environment.CurrentManagedThreadId} apt={System.Threading.Thread.CurrentThread.GetApartmentState()} calling OleSetClipboard (mode={result.Mode}, {result.Count} top-level / {result.Files} files)");
+                Log.Info($"EPClipboard: thread={Environment.CurrentManagedThreadId} apt={System.Threading.Thread.CurrentThread.GetApartmentState()} calling OleSetClipboard (mode={result.Mode}, {result.Count} top-level / {result.Files} files)");
                 var hr = ClipboardFormats.OleSetClipboard(bridge);
-                Info($"EPClipboard: OleSetClipboard returned HR=0x{hr:X8}");
+                Log.Info($"EPClipboard: OleSetClipboard returned HR=0x{hr:X8}");
                 // A non-zero HRESULT becomes an exception so it reaches the 500 response below.
                 if (hr != 0)
                     throw Marshal.GetExceptionForHR(hr) ?? new InvalidOperationException($"OleSetClipboard failed (HR=0x{hr:X8})");
@@ -289,7 +287,7 @@ public class EPClipboard : IEndPoint
 
         if (error is not null)
         {
-            Error("EPClipboard: OleSetClipboard failed: " + error.Message, error);
+            Log.Error("EPClipboard: OleSetClipboard failed: " + error.Message, error);
             return Results.Json(new { ok = false, error = error.Message }, statusCode: 500);
         }
 

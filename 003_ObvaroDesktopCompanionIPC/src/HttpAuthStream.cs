@@ -1,4 +1,4 @@
-using Obvaro.Desktop.Companion.Utils.Logger;
+using Obvaro.Desktop.Companion.Utils;
 using System;
 using System.IO;
 using System.Net.Http;

@@ -16,7 +16,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Log = Obvaro.Desktop.Companion.Utils.Logger.Log;
+using static Obvaro.Desktop.Companion.Utils.Logger;
 
 namespace Obvaro.Desktop.Companion.IPC;
 

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Log = Obvaro.Desktop.Companion.Utils.Logger.Log;
+using static Obvaro.Desktop.Companion.Utils.Logger;
 
 namespace Obvaro.Desktop.Companion.IPC;
 
