@@ -1,7 +1,7 @@
-using Obvaro.Desktop.Companion.Config;
+using static Obvaro.Desktop.Companion.Config;
 using Obvaro.Desktop.Companion.IPC;
 using Obvaro.Desktop.Companion.Properties;
-using Obvaro.Desktop.Companion.Settings;
+using static Obvaro.Desktop.Companion.Settings;
 using Obvaro.Desktop.Companion.Utils;
 using Microsoft.Web.WebView2.Core;
 using System;
@@ -396,12 +396,12 @@ namespace Obvaro.Desktop.Companion
                         }
                         var logLevel = type.ToUpperInvariant() switch
                         {
-                            "LOG" => Obvaro.Desktop.Companion.Utils.LogLevel.INFO,
-                            "WARNING" => Obvaro.Desktop.Companion.Utils.LogLevel.WARNING,
-                            "ERROR" => Obvaro.Desktop.Companion.Utils.LogLevel.ERROR,
-                            "INFO" => Obvaro.Desktop.Companion.Utils.LogLevel.INFO,
-                            "DEBUG" => Obvaro.Desktop.Companion.Utils.LogLevel.VERBOSE,
-                            _ => Obvaro.Desktop.Companion.Utils.LogLevel.INFO
+                            "LOG" => Obvaro.Desktop.Companion.Utils.LogLevel.Info,
+                            "WARNING" => Obvaro.Desktop.Companion.Utils.LogLevel.Warning,
+                            "ERROR" => Obvaro.Desktop.Companion.Utils.LogLevel.Error,
+                            "INFO" => Obvaro.Desktop.Companion.Utils.LogLevel.Info,
+                            "DEBUG" => Obvaro.Desktop.Companion.Utils.LogLevel.Verbose,
+                            _ => Obvaro.Desktop.Companion.Utils.LogLevel.Info
                         };
                         var msg = string.Join(" ", parts);
                         if (!string.IsNullOrEmpty(stackInfo)) msg += $" | stack: {stackInfo}";
