@@ -17,8 +17,9 @@ class Settings : ConfigFile<Settings>
 
     /// <summary>
     /// Read straight from the per-user Run key rather than the settings file, so it reflects
-    /// changes made outside the app.
+    /// changes made outside the app; kept out of the file, so load and save never touch the key.
     /// </summary>
+    [JsonIgnore]
     public bool StartWithWindows
     {
         get
