@@ -79,7 +79,14 @@ namespace Obvaro.Desktop.Companion.Utils
         public const uint ABM_WINDOWPOSCHANGED = 9;
         public const uint ABE_LEFT = 0;
         public const uint ABE_RIGHT = 2;
+        public const uint MONITOR_DEFAULTTONULL = 0;
         public const uint MONITOR_DEFAULTTONEAREST = 2;
+        public const uint SWP_NOACTIVATE = 0x0010;
+        public const uint SWP_SHOWWINDOW = 0x0040;
+        public const int WS_CHILD = 0x40000000;
+        public const int WS_VISIBLE = 0x10000000;
+        public const int WS_CLIPSIBLINGS = 0x04000000;
+        public static readonly nint HWND_TOP = 0;
 
         public const int ABN_STATECHANGE = 0;
         public const int ABN_POSCHANGED = 1;
@@ -90,6 +97,9 @@ namespace Obvaro.Desktop.Companion.Utils
         public const int SC_MOVE = 0xF010;
         public const int SC_SIZE = 0xF000;
         public const int HT_CAPTION = 2;
+        public const int WM_NCHITTEST = 0x0084;
+        public const int WM_NCLBUTTONDOWN = 0x00A1;
+        public const int WM_NCLBUTTONUP = 0x00A2;
 
         [DllImport("shell32.dll")]
         public static extern uint SHAppBarMessage(uint dwMessage, ref APPBARDATA pData);
@@ -114,6 +124,10 @@ namespace Obvaro.Desktop.Companion.Utils
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool ReleaseCapture();
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetWindowPos(nint hWnd, nint hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
         [DllImport("dwmapi.dll")]
         public static extern int DwmSetWindowAttribute(nint hwnd, DWMWINDOWATTRIBUTE attribute, ref DWM_WINDOW_CORNER_PREFERENCE pvAttribute, int cbAttribute);

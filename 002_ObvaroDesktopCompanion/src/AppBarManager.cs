@@ -65,15 +65,6 @@ internal sealed class AppBarManager {
             // Set window to maximized state
             _window.WindowState = _undockedMaximized ? WindowState.Maximized : WindowState.Normal;
 
-            switch (Settings.UserSettings.Edge) {
-                case Desktop.Companion.Edge.Left:
-                    DockLeft(Settings.UserSettings.AutoHide);
-                    break;
-
-                case Desktop.Companion.Edge.Right:
-                    DockRight(Settings.UserSettings.AutoHide);
-                    break;
-            }
             placementInitialized = true;
         }
 
@@ -102,6 +93,18 @@ internal sealed class AppBarManager {
                 _window.Top = my + (mh - _window.Height) / 2;
             } else {
                 WindowManager.ValidateAndFixPosition(_window, _hwnd);
+
+                // The saved dock edge is applied here, once the handle exists: Dock returns at
+                // once without one.
+                switch (Settings.UserSettings.Edge) {
+                    case Desktop.Companion.Edge.Left:
+                        DockLeft(Settings.UserSettings.AutoHide);
+                        break;
+
+                    case Desktop.Companion.Edge.Right:
+                        DockRight(Settings.UserSettings.AutoHide);
+                        break;
+                }
             }
         };
     }
