@@ -16,6 +16,12 @@ public static class CryptoHelper
     // validated against that tenant's own signing keys.
     private static readonly ConcurrentDictionary<string, ConfigurationManager<OpenIdConnectConfiguration>> _oidcConfigManagers = new();
 
+    /// <summary>
+    /// The Entra ID sign-in authority that issues the tokens and publishes their signing keys. The
+    /// program never changes it; the tests point it at a stand-in on loopback.
+    /// </summary>
+    public static string Authority { get; set; } = "https://login.microsoftonline.com";
+
     public static (string PublicKeyPem, string PrivateKeyPem) GenerateKeyPair()
     {
         // A 2048-bit key yields 256-byte RSA ciphertext, which DecryptHybridToken's fixed
@@ -115,21 +121,23 @@ public static class CryptoHelper
 
     // Validates an Entra ID id_token or access_token by checking:
     // 1. Signature against the tenant's published signing keys
-    // 2. Issuer = exactly this tenant's login.microsoftonline.com/<tenantId>/v2.0
+    // 2. Issuer = exactly this tenant's <Authority>/<tenantId>/v2.0
     // 3. Audience = exact match to the app client ID
     // 4. Token lifetime (expiry and not-before)
     public static (bool Valid, string? Email) ValidateEntraToken(string token, string tenantId, string clientId)
     {
         try
         {
-            var expectedIssuer = $"https://login.microsoftonline.com/{tenantId}/v2.0";
+            var expectedIssuer = $"{Authority}/{tenantId}/v2.0";
             // Under contention the factory may run more than once, but only one manager per tenant
             // is stored. It caches the metadata and keys between calls.
             var configManager = _oidcConfigManagers.GetOrAdd(
                 tenantId,
                 _ => new ConfigurationManager<OpenIdConnectConfiguration>(
                     $"{expectedIssuer}/.well-known/openid-configuration",
-                    new OpenIdConnectConfigurationRetriever()));
+                    new OpenIdConnectConfigurationRetriever(),
+                    // Metadata comes over https; only a stand-in authority is plain http.
+                    new HttpDocumentRetriever { RequireHttps = !Authority.StartsWith("http://", StringComparison.OrdinalIgnoreCase) }));
 
             var validationParams = new TokenValidationParameters
             {
