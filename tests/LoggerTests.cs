@@ -36,6 +36,7 @@ public class LoggerTests
         {
             Logger.Log.Level = level;
             Logger.Log.LogPath = null;
+            Directory.Delete(folder, true);
         }
     }
 }
