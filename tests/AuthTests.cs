@@ -93,6 +93,7 @@ public class AuthTests(ServerFixture fixture)
         var parts = goodToken.Split('.');
         var badTokens = new[]
         {
+            "malformed",
             stranger.Token("unknown-session"),
             // Another key's signature under this session's id.
             stranger.Token(fixture.App.SessionId),
@@ -107,7 +108,7 @@ public class AuthTests(ServerFixture fixture)
     }
 
     [Fact]
-    public async Task RegisterRefusesMissingFieldsUnknownNoncesOtherUsersAndBadSignatures()
+    public async Task RegisterRefusesMissingFieldsUnknownNoncesBadTokensOtherUsersAndBadSignatures()
     {
         var missing = await fixture.Http.PostAsJsonAsync("/api/auth/register", new Dictionary<string, string> { ["nonce"] = "n" });
         Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
@@ -123,6 +124,11 @@ public class AuthTests(ServerFixture fixture)
         var otherUsersToken = fixture.Entra.IssueIdToken(MiniApp.TenantId, MiniApp.ClientId, "other@example.com");
         var otherUser = await fixture.Http.PostAsJsonAsync("/api/auth/register", miniApp.RegisterBody(nonce, key, otherUsersToken, "other@example.com"));
         Assert.Equal(HttpStatusCode.Unauthorized, otherUser.StatusCode);
+
+        (nonce, key) = await MiniApp.ChallengeAsync(fixture.Http);
+        var undecryptable = miniApp.RegisterBody(nonce, key, idToken, ServerFixture.Email);
+        undecryptable["encryptedIdToken"] = Convert.ToBase64String(new byte[284]);
+        Assert.Equal(HttpStatusCode.BadRequest, (await fixture.Http.PostAsJsonAsync("/api/auth/register", undecryptable)).StatusCode);
 
         (nonce, key) = await MiniApp.ChallengeAsync(fixture.Http);
         var body = miniApp.RegisterBody(nonce, key, idToken, ServerFixture.Email);
