@@ -1,9 +1,8 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 
 namespace Obvaro.Desktop.Companion.Utils
@@ -217,11 +216,12 @@ namespace Obvaro.Desktop.Companion.Utils
             if (hIcon == 0) { return null; }
             try
             {
-                var bitmap = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                // System.Drawing rather than WPF imaging: the endpoint runs on pool threads, where a
+                // WPF bitmap would start a dispatcher of its own.
+                using var icon = Icon.FromHandle(hIcon);
+                using var bitmap = icon.ToBitmap();
                 using var stream = new MemoryStream();
-                encoder.Save(stream);
+                bitmap.Save(stream, ImageFormat.Png);
                 return Convert.ToBase64String(stream.ToArray());
             }
             finally
