@@ -115,7 +115,8 @@ namespace Obvaro.Desktop.Companion.Utils
             var defaultAppId = QueryAssoc(ASSOCSTR_APPID, extension, null);
 
             var handlers = new List<FileTypeHandler>();
-            if (SHAssocEnumHandlers(extension, ASSOC_FILTER_NONE, out var handlerEnum) == S_OK && handlerEnum != null)
+            // An extension with no association has no handlers, so nothing is enumerated for it.
+            if (key != null && SHAssocEnumHandlers(extension, ASSOC_FILTER_NONE, out var handlerEnum) == S_OK && handlerEnum != null)
             {
                 try
                 {
@@ -161,7 +162,7 @@ namespace Obvaro.Desktop.Companion.Utils
                 Extension = extension,
                 IsRegistered = key != null,
                 OpenCommand = QueryAssoc(ASSOCSTR_COMMAND, extension, "open"),
-                OpenHandlers = key != null ? handlers : [],
+                OpenHandlers = handlers,
                 IconBase64Png = icon,
             };
         }
