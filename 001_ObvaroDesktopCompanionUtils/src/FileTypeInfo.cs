@@ -37,7 +37,7 @@ namespace Obvaro.Desktop.Companion.Utils
         private const uint ASSOCF_INIT_IGNOREUNKNOWN = 0x400;
         private const int ASSOCSTR_COMMAND = 1;
         private const int ASSOCSTR_EXECUTABLE = 2;
-        private const int ASSOCSTR_APPID = 20;
+        private const int ASSOCSTR_APPID = 21;
         private const int ASSOC_FILTER_NONE = 0;
         private const int S_OK = 0;
         private const uint FILE_ATTRIBUTE_NORMAL = 0x80;
