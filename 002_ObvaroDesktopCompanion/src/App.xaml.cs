@@ -59,7 +59,9 @@ public partial class App : Application, IApp
     protected override void OnExit(ExitEventArgs e)
     {
         // StopAsync bounds its own wait; it runs off the UI thread so that its awaits don't need
-        // the dispatcher this thread is blocked in.
+        // the dispatcher this thread is blocked in. Its log lines would echo to the web view through
+        // that same dispatcher, so the echo stops first.
+        Logger.Log.Web = null;
         if (Server != null)
         {
             Task.Run(Server.StopAsync).Wait();
