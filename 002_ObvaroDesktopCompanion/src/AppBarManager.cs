@@ -136,6 +136,7 @@ internal sealed class AppBarManager {
             SHAppBarMessage(ABM_REMOVE, ref _abd);
             _registered = false;
             _window.Topmost = false;
+            _window.ResizeMode = ResizeMode.CanResize;
 
 
             // Restore window position
@@ -143,8 +144,6 @@ internal sealed class AppBarManager {
 
                 // Default position
                 var (mx, my, mw, mh) = GetMonitorBounds(_window);
-
-                _window.ResizeMode = ResizeMode.CanResize;
 
                 _window.Left = mx + 100;
                 _window.Top = my + 100;
