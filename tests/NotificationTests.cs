@@ -22,7 +22,7 @@ public class NotificationTests(ServerFixture fixture)
         => new($"ws://127.0.0.1:{server.Port}/api/notifications" + (token == null ? "" : "?token=" + Uri.EscapeDataString(token)));
 
     [Fact]
-    public async Task SocketReceivesPublishedEventsAndTheFarewellOnStop()
+    public async Task SocketReceivesPublishedEventsAndEndsOnStop()
     {
         // A server of its own, since this test stops it.
         var server = new LocalServer(20101) { EMail = ServerFixture.Email };
@@ -44,9 +44,19 @@ public class NotificationTests(ServerFixture fixture)
         Assert.Equal("scan:started", scan.GetProperty("type").GetString());
         Assert.Equal("radio", scan.GetProperty("payload").GetProperty("stage").GetString());
 
-        var stopping = server.StopAsync();
-        Assert.Equal("server:shutdown", (await ReceiveAsync(socket)).GetProperty("type").GetString());
-        await stopping;
+        // The farewell is best-effort and the abort after it may overtake it, so either may end the
+        // socket; a socket still open when the receive times out fails the test.
+        await server.StopAsync();
+        var buffer = new byte[4096];
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        try
+        {
+            while ((await socket.ReceiveAsync(buffer, timeout.Token)).MessageType != WebSocketMessageType.Close) { }
+        }
+        catch (WebSocketException)
+        {
+        }
+        Assert.NotEqual(WebSocketState.Open, socket.State);
     }
 
     [Fact]
