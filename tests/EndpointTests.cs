@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using Obvaro.Desktop.Companion.IPC;
 using Xunit;
 
 namespace Obvaro.Desktop.Companion.Tests;
@@ -11,15 +12,22 @@ public class EndpointTests(ServerFixture fixture)
     private static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
     [Fact]
-    public async Task ClipboardFileStreamsTheFileAtTheBase64Path()
+    public async Task ClipboardFileStreamsTheListedFileAtTheBase64PathAndNoOther()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bin");
+        var other = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bin");
         var bytes = RandomNumberGenerator.GetBytes(70_000);
         File.WriteAllBytes(path, bytes);
+        File.WriteAllBytes(other, bytes);
+        // What a clipboard read of the copied file lists; the Windows clipboard isn't here.
+        EPClipboardFile.List([new ClipboardExternalFile { LocalPath = path }]);
 
         var response = await fixture.Authorized.GetAsync("/api/clipboard/file?path=" + Uri.EscapeDataString(Base64(path)));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(bytes, await response.Content.ReadAsByteArrayAsync());
+
+        var notListed = await fixture.Authorized.GetAsync("/api/clipboard/file?path=" + Uri.EscapeDataString(Base64(other)));
+        Assert.Equal(HttpStatusCode.Forbidden, notListed.StatusCode);
     }
 
     [Fact]

@@ -9,12 +9,23 @@ using Microsoft.AspNetCore.Http;
 namespace Obvaro.Desktop.Companion.IPC
 {
 	/// <summary>
-	/// Streams a real file off disk. The path arrives base64-encoded (UTF-8)
-	/// to avoid URL-encoding pitfalls. Bytes flow directly from the file into
-	/// the HTTP response instead of being copied into memory first.
+	/// Streams a file that the clipboard holds, as the last clipboard read listed it. The path
+	/// arrives base64-encoded (UTF-8) to avoid URL-encoding pitfalls. Bytes flow directly from the
+	/// file into the HTTP response instead of being copied into memory first.
 	/// </summary>
 	public class EPClipboardFile : IEndPoint
 	{
+		/// <summary>
+		/// The files of the last clipboard read; any other file on disk is refused. Each read
+		/// replaces the whole set, so files no longer on the clipboard drop out.
+		/// </summary>
+		private static volatile HashSet<string> _listedFiles = new(StringComparer.OrdinalIgnoreCase);
+
+		internal static void List(List<ClipboardExternalFile>? files)
+		{
+			_listedFiles = (files ?? []).Where(f => !f.IsDirectory).Select(f => f.LocalPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+		}
+
 		public EndPointType Type => EndPointType.Get;
 
 		public string EndPoint => "/api/clipboard/file";
@@ -42,6 +53,12 @@ namespace Obvaro.Desktop.Companion.IPC
 			{
 				Log.Verbose("EPClipboardFile: file not found: " + localPath);
 				return Results.NotFound(new { error = "File not found" });
+			}
+
+			if (!_listedFiles.Contains(localPath))
+			{
+				Log.Verbose("EPClipboardFile: file not on the clipboard: " + localPath);
+				return Results.Json(new { error = "File is not on the clipboard" }, statusCode: 403);
 			}
 
 			try

@@ -20,6 +20,7 @@ namespace Obvaro.Desktop.Companion.IPC
 				try
 				{
 					result = ClipboardReader.Read();
+					EPClipboardFile.List(result.ExternalFiles);
 				}
 				catch (Exception ex)
 				{
