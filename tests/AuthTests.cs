@@ -108,7 +108,7 @@ public class AuthTests(ServerFixture fixture)
     }
 
     [Fact]
-    public async Task RegisterRefusesMissingFieldsUnknownNoncesBadTokensOtherUsersAndBadSignatures()
+    public async Task RegisterRefusesMissingFieldsUnknownNoncesBadTokensOtherUsersOtherAppsAndBadSignatures()
     {
         var missing = await fixture.Http.PostAsJsonAsync("/api/auth/register", new Dictionary<string, string> { ["nonce"] = "n" });
         Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
@@ -124,6 +124,17 @@ public class AuthTests(ServerFixture fixture)
         var otherUsersToken = fixture.Entra.IssueIdToken(MiniApp.TenantId, MiniApp.ClientId, "other@example.com");
         var otherUser = await fixture.Http.PostAsJsonAsync("/api/auth/register", miniApp.RegisterBody(nonce, key, otherUsersToken, "other@example.com"));
         Assert.Equal(HttpStatusCode.Unauthorized, otherUser.StatusCode);
+
+        // The user's token from another tenant, or for another app, even where the request names
+        // that tenant and app.
+        foreach (var (tenant, client) in new[] { ("tenant-2", MiniApp.ClientId), (MiniApp.TenantId, "client-2") })
+        {
+            (nonce, key) = await MiniApp.ChallengeAsync(fixture.Http);
+            var foreign = miniApp.RegisterBody(nonce, key, fixture.Entra.IssueIdToken(tenant, client, ServerFixture.Email), ServerFixture.Email);
+            foreign["tenantId"] = tenant;
+            foreign["clientId"] = client;
+            Assert.Equal(HttpStatusCode.Unauthorized, (await fixture.Http.PostAsJsonAsync("/api/auth/register", foreign)).StatusCode);
+        }
 
         (nonce, key) = await MiniApp.ChallengeAsync(fixture.Http);
         var undecryptable = miniApp.RegisterBody(nonce, key, idToken, ServerFixture.Email);

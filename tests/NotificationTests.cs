@@ -25,7 +25,7 @@ public class NotificationTests(ServerFixture fixture)
     public async Task SocketReceivesPublishedEventsAndEndsOnStop()
     {
         // A server of its own, since this test stops it.
-        var server = new LocalServer(20101) { EMail = ServerFixture.Email };
+        var server = new LocalServer(20101) { EMail = ServerFixture.Email, TenantId = MiniApp.TenantId, ClientId = MiniApp.ClientId };
         server.RegisterEndPoint(new EPNotifications(server));
         using var http = await ServerFixture.StartAsync(server);
         var miniApp = new MiniApp();

@@ -15,7 +15,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public const string Email = "user@example.com";
 
     public EntraStandIn Entra { get; } = new();
-    public LocalServer Server { get; } = new(20101);
+    public LocalServer Server { get; } = new(20101) { TenantId = MiniApp.TenantId, ClientId = MiniApp.ClientId };
     public HttpClient Http { get; private set; } = null!;
     internal MiniApp App { get; } = new();
     /// <summary>Sends the registered session's bearer token.</summary>

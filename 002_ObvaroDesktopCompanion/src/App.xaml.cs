@@ -28,7 +28,9 @@ public partial class App : Application, IApp
         // Only the web app's origin, not its path, may call the server from a page.
         var server = new LocalServer(Config.Conf.IpcPort)
         {
-            Origin = new Uri(Config.Conf.AppUrl).GetLeftPart(UriPartial.Authority)
+            Origin = new Uri(Config.Conf.AppUrl).GetLeftPart(UriPartial.Authority),
+            TenantId = Config.Conf.TenantId,
+            ClientId = Config.Conf.ClientId,
         };
         server.RegisterEndPoint(new EPNavigate());
         server.RegisterEndPoint(new EPScanRun());

@@ -61,6 +61,7 @@ namespace Obvaro.Desktop.Companion.IPC
 				ws = await context.WebSockets.AcceptWebSocketAsync();
 				var socketId = Guid.NewGuid();
 				NotificationBridge.RegisterSocket(socketId, ws);
+				_server.WebSocketConnections[socketId.ToString()] = ws;
 				Log.Verbose($"EPNotifications: client {socketId} connected");
 
 				var hostLifetime = context.RequestServices.GetService<IHostApplicationLifetime>();
@@ -101,6 +102,7 @@ namespace Obvaro.Desktop.Companion.IPC
 				finally
 				{
 					NotificationBridge.UnregisterSocket(socketId);
+					_server.WebSocketConnections.TryRemove(socketId.ToString(), out _);
 					Log.Verbose($"EPNotifications: client {socketId} disconnected");
 				}
 			}

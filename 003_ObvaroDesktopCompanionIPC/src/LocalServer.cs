@@ -32,12 +32,21 @@ public class LocalServer
     private CancellationTokenSource? _cts;
     public bool IsRunning => _serverTask != null && !_serverTask.IsCompleted;
     private readonly ConcurrentDictionary<string, System.Net.WebSockets.WebSocket> _webSocketConnections = new(); // key is WebSocket ID
+    /// <summary>The open notification sockets, which EPNotifications adds and removes.</summary>
+    internal ConcurrentDictionary<string, System.Net.WebSockets.WebSocket> WebSocketConnections => _webSocketConnections;
     private readonly ConcurrentDictionary<string, DateTime> _pendingNonces = new();
     private readonly ConcurrentDictionary<string, string> _sessions = new();
     private readonly ConcurrentDictionary<string, string> _noncePrivateKeys = new();
     public string Origin { get; set; } = "https://localhost:3000";
     public string EMail { get; set; } = string.Empty;
     public bool SignedIn { get; set; } = true;
+    /// <summary>
+    /// The Entra ID tenant and app client id whose id tokens register a session. They are the
+    /// server's own settings: a request that names its own would choose what its token is checked
+    /// against.
+    /// </summary>
+    public string TenantId { get; set; } = string.Empty;
+    public string ClientId { get; set; } = string.Empty;
 
     private readonly Dictionary<string, IEndPoint> _endPoints = [];
     private static readonly string CompanionVersion =
@@ -90,8 +99,10 @@ public class LocalServer
         {
             try
             {
-                var l = new TcpListener(IPAddress.Loopback, port);
-                l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                // Disposed on every path, so a busy port's failed Start leaks no socket. Exclusive
+                // use makes Start fail on a port that another socket holds.
+                using var l = new TcpListener(IPAddress.Loopback, port);
+                l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, true);
                 l.Start();
                 l.Stop();
                 l.Server.Close();
@@ -268,8 +279,8 @@ public class LocalServer
                     !data.TryGetValue("signedNonce", out var signedNonce) ||
                     !data.TryGetValue("sessionPublicKey", out var sessionPublicKey) ||
                     !data.TryGetValue("encryptedIdToken", out var encryptedIdToken) ||
-                    !data.TryGetValue("tenantId", out var expectedTenantId) ||
-                    !data.TryGetValue("clientId", out var expectedClientId) ||
+                    !data.TryGetValue("tenantId", out _) ||
+                    !data.TryGetValue("clientId", out _) ||
                     !data.TryGetValue("userEmail", out var expectedEmail))
                 {
                     Log.Error("Missing required fields in registration request");
@@ -305,7 +316,7 @@ public class LocalServer
                 }
 
                 // Validate Entra ID token
-                var (isValidToken, tokenEmail) = CryptoHelper.ValidateEntraToken(idToken, expectedTenantId, expectedClientId);
+                var (isValidToken, tokenEmail) = CryptoHelper.ValidateEntraToken(idToken, TenantId, ClientId);
                 var canonicalEmail = !string.IsNullOrEmpty(EMail) && !EMail.Equals("unknown", StringComparison.OrdinalIgnoreCase)
                     ? EMail
                     : expectedEmail;
