@@ -37,8 +37,8 @@ internal sealed class HttpAuthStream : IStream, IDisposable
         MaxConnectionsPerServer = 8
     })
     {
-        // There is no client-wide timeout, so a stalled request ends only when _cts is cancelled,
-        // which CloseStream does.
+        // There is no client-wide timeout, so a stalled request ends only when _cts is cancelled:
+        // CloseStream does, and Dispose and Seek to 0 do before they wait for a blocked Read.
         Timeout = System.Threading.Timeout.InfiniteTimeSpan
     };
 
@@ -62,8 +62,11 @@ internal sealed class HttpAuthStream : IStream, IDisposable
 
     /// <summary>
     /// Reset to 0 by Seek(SET, 0); _totalDelivered is never reset and is only logged.
+    /// _bodyPosition is how far the open body has been read: it differs from _position only
+    /// after a size query moved _position to the end.
     /// </summary>
     private long _position;
+    private long _bodyPosition;
     private long _totalDelivered;
 
     /// <summary>
@@ -138,6 +141,16 @@ internal sealed class HttpAuthStream : IStream, IDisposable
         try { _cts?.Cancel(); } catch { }
         try { _cts?.Dispose(); } catch { }
         _cts = null;
+        _bodyPosition = 0;
+    }
+
+    /// <summary>
+    /// Cancels the open request without the lock, so a Read blocked on a stalled body while it
+    /// holds the lock ends and lets the caller in.
+    /// </summary>
+    private void CancelTransfer()
+    {
+        try { _cts?.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     // IStream interface ------------------------------------------------------
@@ -156,11 +169,12 @@ internal sealed class HttpAuthStream : IStream, IDisposable
         int totalRead = 0;
         lock (_lock)
         {
-            // This happens after Seek(END) on a stream never opened. A GET here would deliver
-            // bytes from 0, so Read reports end of stream instead.
-            if (_httpStream == null && _expectedSize > 0 && _position >= _expectedSize)
+            // This happens after Seek(END), whether the body is open or not. A GET here would
+            // deliver bytes from 0, and the open body bytes from where it stands, so Read reports
+            // end of stream instead.
+            if (_position != _bodyPosition && _expectedSize > 0 && _position >= _expectedSize)
             {
-                // Fast-path: stream closed + we're past EOF. Avoid re-open.
+                // Fast-path: the position is past EOF. Avoid re-open.
                 if (pcbRead != IntPtr.Zero)
                     Marshal.WriteInt32(pcbRead, 0);
                 return;
@@ -174,7 +188,7 @@ internal sealed class HttpAuthStream : IStream, IDisposable
                 // Example: cb=65536 with 16384-byte network chunks takes four reads.
                 while (totalRead < cb)
                 {
-                    var n = _httpStream!.Read(pv, totalRead, cb - totalRead);
+                    var n = _httpStream!.ReadAsync(pv, totalRead, cb - totalRead, _cts!.Token).GetAwaiter().GetResult();
                     if (n <= 0) break;
                     totalRead += n;
                 }
@@ -189,6 +203,7 @@ internal sealed class HttpAuthStream : IStream, IDisposable
                 // Runs on failure too, so pcbRead reports the bytes that already landed in pv
                 // before the error.
                 _position += totalRead;
+                _bodyPosition += totalRead;
                 _totalDelivered += totalRead;
                 if (pcbRead != IntPtr.Zero)
                     Marshal.WriteInt32(pcbRead, totalRead);
@@ -205,12 +220,16 @@ internal sealed class HttpAuthStream : IStream, IDisposable
     }
 
     /// <summary>
-    /// Only three moves are supported: back to 0 (which reopens), staying in place, and a size
-    /// query via END with a zero offset.
+    /// Only four moves are supported: back to 0 (which reopens), staying in place, a size query
+    /// via END with a zero offset, and back to where the open body stands after that query.
     /// </summary>
     public void Seek(long dlibMove, int dwOrigin, nint plibNewPosition)
     {
         long newPos;
+        if (dwOrigin == 0 && dlibMove == 0)
+        {
+            CancelTransfer();
+        }
         lock (_lock)
         {
             switch (dwOrigin)
@@ -222,10 +241,12 @@ internal sealed class HttpAuthStream : IStream, IDisposable
                         _position = 0;
                         newPos = 0;
                     }
-                    else if (dlibMove == _position)
+                    else if (dlibMove == _position || dlibMove == _bodyPosition)
                     {
-                        // Seeking to the current position needs no new request.
-                        newPos = _position;
+                        // Seeking to the current position, or back to the body's after a size
+                        // query, needs no new request.
+                        _position = dlibMove;
+                        newPos = dlibMove;
                     }
                     else
                     {
@@ -368,6 +389,7 @@ internal sealed class HttpAuthStream : IStream, IDisposable
     {
         if (disposing)
         {
+            CancelTransfer();
             lock (_lock)
             {
                 if (_disposed) return;
