@@ -169,10 +169,22 @@ namespace Obvaro.Desktop.Companion.IPC
             public string? TargetDir { get; set; }
 
             private string _fullpath = string.Empty;
+            private bool _taken;
             private readonly TaskCompletionSource<CoreWebView2DownloadState> _tcs = new();
 
             void DownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs e)
             {
+                // Only this op's own download is taken, and only once; any other download in the
+                // web view keeps its normal handling. The browser names it after the link's
+                // download name, with path separators as '_', and may change the extension or add
+                // " (1)", so the name's start is compared.
+                var stem = Path.GetFileNameWithoutExtension(this.Filename.Replace('\\', '_').Replace('/', '_'));
+                if (_taken || !Path.GetFileName(e.ResultFilePath).StartsWith(stem, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+                _taken = true;
+
                 // Marking the event handled and setting ResultFilePath makes WebView2 save
                 // straight to the chosen path without showing its own download UI.
                 e.Handled = true;
