@@ -767,7 +767,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     }
 
     /// <summary>IEnumFORMATETC over a static list of advertised formats.</summary>
-    private sealed class FormatEnumerator : COMTYPE.IEnumFORMATETC
+    internal sealed class FormatEnumerator : COMTYPE.IEnumFORMATETC
     {
         private readonly List<COMTYPE.FORMATETC> _formats;
         private int _index = 0;
@@ -811,8 +811,10 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
 
         public int Skip(int celt)
         {
-            _index = Math.Min(_index + celt, _formats.Count);
-            return _index >= _formats.Count ? 1 : 0;
+            // S_OK when all celt were skipped, even when that reaches the end.
+            var skipped = Math.Min(celt, _formats.Count - _index);
+            _index += skipped;
+            return skipped == celt ? 0 : 1;
         }
     }
 }

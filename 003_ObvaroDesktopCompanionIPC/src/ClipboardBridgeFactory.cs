@@ -194,6 +194,10 @@ namespace Obvaro.Desktop.Companion.IPC
                     // file at the same time. For example, leaf 3 "x.txt" downloads to "3-x.txt"
                     // and is then renamed to "x.txt".
                     localPath = Path.Combine(sessionDir, $"{idx}-{safeName}");
+                    // An earlier leaf's clean name may be this download name: a '_' in front
+                    // keeps the finished file from being overwritten.
+                    while (topLevelSet.Contains(localPath))
+                        localPath = Path.Combine(sessionDir, "_" + Path.GetFileName(localPath));
                     finalPath = Path.Combine(sessionDir, safeName);
                     if (!IsUnderDirectory(sessionDir, localPath) || !IsUnderDirectory(sessionDir, finalPath))
                     {

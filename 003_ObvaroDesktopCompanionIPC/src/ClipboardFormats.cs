@@ -211,9 +211,10 @@ namespace Obvaro.Desktop.Companion.IPC
 
         public static IntPtr BuildAnsiPath(string path)
         {
-            // Encoding.Default on .NET 8 is UTF-8, not the system ANSI code page, so non-ASCII
-            // paths come out as UTF-8 bytes.
-            var bytes = System.Text.Encoding.Default.GetBytes(path + "\0");
+            // Encoding.Default on .NET is UTF-8, not the system ANSI code page, so the code-page
+            // provider supplies that page: its code page 0 is the system's.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            var bytes = System.Text.Encoding.GetEncoding(0).GetBytes(path + "\0");
             var hGlobal = GlobalAlloc(GHND, bytes.Length);
             if (hGlobal == IntPtr.Zero)
                 throw new System.OutOfMemoryException("GlobalAlloc failed for ANSI path");
@@ -229,9 +230,10 @@ namespace Obvaro.Desktop.Companion.IPC
         public static IntPtr BuildUtf8Bytes(string text)
         {
             // No terminator is appended, so readers rely on the allocation size. GlobalSize may
-            // round it up, and GHND zero-fills the extra bytes.
+            // round it up, and GHND zero-fills the extra bytes. An empty text still gets one
+            // byte: a moveable block of size 0 is discarded and cannot be locked.
             var bytes = System.Text.Encoding.UTF8.GetBytes(text);
-            var hGlobal = GlobalAlloc(GHND, bytes.Length);
+            var hGlobal = GlobalAlloc(GHND, Math.Max(bytes.Length, 1));
             if (hGlobal == IntPtr.Zero)
                 throw new System.OutOfMemoryException("GlobalAlloc failed for UTF8 bytes");
             var ptr = GlobalLock(hGlobal);

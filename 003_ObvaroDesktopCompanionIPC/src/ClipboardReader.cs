@@ -141,8 +141,9 @@ internal static class ClipboardReader
                 return false;
             }
 
-            // 1 comme "Performed DropEffect", et 2 comme "Paste Succeeded".
-            SetDword(dataObj, _cfPerformedDropEffect, 1u);
+            // DROPEFFECT_MOVE (2) comme "Performed DropEffect" et comme "Paste Succeeded" : la
+            // source supprime alors les originaux.
+            SetDword(dataObj, _cfPerformedDropEffect, 2u);
             // "Performed DropEffect" is written before "Paste Succeeded", and both must be present
             // for the move to be recorded as complete.
             SetDword(dataObj, _cfPasteSucceeded, 2u);
@@ -277,11 +278,12 @@ internal static class ClipboardReader
             var ptr  = GlobalLock(medium.unionmember);
             try
             {
-                // The whole allocated block is decoded, which is the size GlobalSize reports.
+                // The whole allocated block is read, which is the size GlobalSize reports; the
+                // terminator or zero padding past the JSON is dropped.
                 var size = (int)GlobalSize(medium.unionmember);
                 var buf  = new byte[size];
                 Marshal.Copy(ptr, buf, 0, size);
-                return Encoding.UTF8.GetString(buf);
+                return Encoding.UTF8.GetString(buf).TrimEnd('\0');
             }
             finally
             {
@@ -319,6 +321,9 @@ internal static class ClipboardReader
             for (uint i = 0; i < count; i++)
             {
                 buf.Clear();
+                // A null buffer asks for the path's length, so a path past 260 characters is
+                // read whole.
+                buf.EnsureCapacity((int)DragQueryFile(hDrop, i, null, 0) + 1);
                 var len = DragQueryFile(hDrop, i, buf, (uint)buf.Capacity);
                 // A zero length means the path could not be read, so that index is skipped.
                 if (len != 0)

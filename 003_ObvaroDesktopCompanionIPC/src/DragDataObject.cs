@@ -101,9 +101,36 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         _inner.GetDataHere(ref format, ref medium);
     }
 
+    /// <summary>
+    /// Lists the inner object's formats and then the injected ones, each format once, so a target
+    /// that enumerates rather than queries sees the injected formats too.
+    /// </summary>
     public System.Runtime.InteropServices.ComTypes.IEnumFORMATETC EnumFormatEtc(System.Runtime.InteropServices.ComTypes.DATADIR direction)
     {
-        return _inner.EnumFormatEtc(direction);
+        var inner = _inner.EnumFormatEtc(direction);
+        if (direction != System.Runtime.InteropServices.ComTypes.DATADIR.DATADIR_GET || _extra.Count == 0)
+        {
+            return inner;
+        }
+        var formats = new List<System.Runtime.InteropServices.ComTypes.FORMATETC>();
+        var one = new System.Runtime.InteropServices.ComTypes.FORMATETC[1];
+        var fetched = new int[1];
+        while (inner.Next(1, one, fetched) == 0 && fetched[0] == 1)
+        {
+            if (!_extra.ContainsKey((ushort)one[0].cfFormat)) formats.Add(one[0]);
+        }
+        foreach (var (cf, medium) in _extra)
+        {
+            formats.Add(new System.Runtime.InteropServices.ComTypes.FORMATETC
+            {
+                cfFormat = (short)cf,
+                dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+                lindex   = -1,
+                ptd      = IntPtr.Zero,
+                tymed    = medium.tymed,
+            });
+        }
+        return new ClipboardBridge.FormatEnumerator(formats);
     }
 
     public int GetCanonicalFormatEtc(ref System.Runtime.InteropServices.ComTypes.FORMATETC formatIn, out System.Runtime.InteropServices.ComTypes.FORMATETC formatOut)
