@@ -367,6 +367,9 @@ internal sealed class AppBarManager {
             SHAppBarMessage(ABM_REMOVE, ref _abd);
             _registered = false;
         }
+        // An auto-hiding bar's tracker would go on polling the mouse.
+        _tracker?.Dispose();
+        _tracker = null;
         _source?.RemoveHook(WndProc);
     }
 

@@ -340,14 +340,11 @@ namespace Obvaro.Desktop.Companion
 
                 win.Show();
                 // NewWindow must be a fully initialised CoreWebView2 from the same environment, so
-                // it is assigned only after EnsureAsync finishes.
+                // it is assigned only after EnsureAsync finishes. WebView2 then loads the request's
+                // URI in it itself; navigating it again would reset what the opener wrote there.
                 await win.EnsureAsync(_cwv2env);
                 e.NewWindow = win.WebView.CoreWebView2;
                 e.Handled = true;
-                if (!string.IsNullOrWhiteSpace(e.Uri))
-                {
-                    win.WebView.Source = new Uri(e.Uri);
-                }
             }
             finally
             {
@@ -628,20 +625,23 @@ namespace Obvaro.Desktop.Companion
 
         public void PostToMainWeb(string payload)
         {
-            if (Web?.CoreWebView2 == null) return;
-            // Callers may be on another thread, and CoreWebView2 must be used on the UI thread, so
-            // the post is marshalled through the Dispatcher.
-            Dispatcher.Invoke(() => Web.CoreWebView2.PostWebMessageAsString(payload));
+            // Callers may be on another thread, and CoreWebView2 must be used on the UI thread, even
+            // to read it, so the check and the post are marshalled through the Dispatcher.
+            Dispatcher.Invoke(() =>
+            {
+                if (Web?.CoreWebView2 == null) return;
+                Web.CoreWebView2.PostWebMessageAsString(payload);
+            });
         }
 
         public async Task<string?> EvaluateInMainWebAsync(string script)
         {
-            if (Web?.CoreWebView2 == null) return null;
             try
             {
                 // InvokeAsync returns a task of a task; Unwrap waits for the script result itself
-                // rather than only for the dispatch.
-                return await Dispatcher.InvokeAsync(() => Web.CoreWebView2.ExecuteScriptAsync(script)).Task.Unwrap();
+                // rather than only for the dispatch. CoreWebView2 is read on the UI thread too: a
+                // caller may be on another thread. Without a web view the answer is null.
+                return await Dispatcher.InvokeAsync(() => Web?.CoreWebView2?.ExecuteScriptAsync(script) ?? Task.FromResult<string>(null!)).Task.Unwrap();
             }
             catch (Exception ex)
             {

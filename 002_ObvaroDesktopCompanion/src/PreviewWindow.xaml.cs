@@ -64,7 +64,7 @@ public partial class PreviewWindow : Window
         }
 
         // All downloads are cancelled, and any download dialog that still opens is closed at once.
-        cwv2.DownloadStarting += (_, ev) => ev.Handled = true;
+        cwv2.DownloadStarting += (_, ev) => ev.Cancel = true;
 
         cwv2.IsDefaultDownloadDialogOpenChanged += (_, __) =>
         {
@@ -91,14 +91,16 @@ public partial class PreviewWindow : Window
 
     public void PostMessage(string payload)
     {
-        if (WebView?.CoreWebView2 == null)
+        // Posting, and reading CoreWebView2 at all, must happen on the window's thread, so callers
+        // from other threads go through the dispatcher.
+        Dispatcher.Invoke(() =>
         {
-            return;
-        }
-
-        // Posting must happen on the window's thread, so callers from other threads go through the
-        // dispatcher.
-        Dispatcher.Invoke(() => WebView.CoreWebView2.PostWebMessageAsString(payload));
+            if (WebView?.CoreWebView2 == null)
+            {
+                return;
+            }
+            WebView.CoreWebView2.PostWebMessageAsString(payload);
+        });
     }
 
     public void ReloadPreview()
