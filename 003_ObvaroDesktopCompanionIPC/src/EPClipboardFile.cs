@@ -57,7 +57,6 @@ namespace Obvaro.Desktop.Companion.IPC
 
 			if (!_listedFiles.Contains(localPath))
 			{
-				Log.Verbose("EPClipboardFile: file not on the clipboard: " + localPath);
 				return Results.Json(new { error = "File is not on the clipboard" }, statusCode: 403);
 			}
 
