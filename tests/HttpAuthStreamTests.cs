@@ -45,20 +45,11 @@ public class HttpAuthStreamTests(ServerFixture fixture)
     {
         var result = new MemoryStream();
         var buffer = new byte[65536];
-        var count = Marshal.AllocHGlobal(4);
-        try
+        while (true)
         {
-            while (true)
-            {
-                stream.Read(buffer, buffer.Length, count);
-                var n = Marshal.ReadInt32(count);
-                if (n == 0) return result.ToArray();
-                result.Write(buffer, 0, n);
-            }
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(count);
+            var n = Read(stream, buffer, buffer.Length);
+            if (n == 0) return result.ToArray();
+            result.Write(buffer, 0, n);
         }
     }
 

@@ -189,7 +189,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
         _suppressPathWhenTrue = suppressPathWhenTrue;
     }
 
-    private static COMTYPE.FORMATETC NewFormat(ushort cf, COMTYPE.TYMED tymed, int lindex)
+    internal static COMTYPE.FORMATETC NewFormat(ushort cf, COMTYPE.TYMED tymed, int lindex)
     {
         return new COMTYPE.FORMATETC
         {

@@ -121,14 +121,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         }
         foreach (var (cf, medium) in _extra)
         {
-            formats.Add(new System.Runtime.InteropServices.ComTypes.FORMATETC
-            {
-                cfFormat = (short)cf,
-                dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
-                lindex   = -1,
-                ptd      = IntPtr.Zero,
-                tymed    = medium.tymed,
-            });
+            formats.Add(ClipboardBridge.NewFormat(cf, medium.tymed, -1));
         }
         return new ClipboardBridge.FormatEnumerator(formats);
     }
