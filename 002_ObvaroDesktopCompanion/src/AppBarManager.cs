@@ -270,7 +270,7 @@ internal sealed class AppBarManager {
 
             // Update user settings
 
-            Settings.UserSettings.Edge = this._edge switch {
+            Settings.UserSettings.Edge = _edge switch {
                 ABE_LEFT => Desktop.Companion.Edge.Left,
                 ABE_RIGHT => Desktop.Companion.Edge.Right,
                 _ => Desktop.Companion.Edge.Undocked
@@ -378,7 +378,7 @@ internal sealed class AppBarManager {
     /// </summary>
     public static (int, int, int, int) GetMonitorNativeBounds(Window window) {
         var hwnd = new WindowInteropHelper(window).Handle;
-        var m = MonitorFromWindow(hwnd, 2);
+        var m = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
         var mi = new MONITORINFO();
         mi.cbSize = Marshal.SizeOf(typeof(MONITORINFO));
         if (!GetMonitorInfo(m, ref mi))
@@ -396,7 +396,7 @@ internal sealed class AppBarManager {
 
         // Convert monitor native bounds to device independent bounds
         var hwnd = new WindowInteropHelper(window).Handle;
-        var m = MonitorFromWindow(hwnd, 2);
+        var m = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
         var mi = new MONITORINFO();
         mi.cbSize = Marshal.SizeOf(typeof(MONITORINFO));
         if (!GetMonitorInfo(m, ref mi))

@@ -202,9 +202,9 @@ namespace Obvaro.Desktop.Companion
             try
             {
 
-                var _hwnd = new WindowInteropHelper(this).Handle;
-                var _hwndSource = HwndSource.FromHwnd(_hwnd);
-                _hwndSource?.AddHook(WndProc);
+                var hwnd = new WindowInteropHelper(this).Handle;
+                var hwndSource = HwndSource.FromHwnd(hwnd);
+                hwndSource?.AddHook(WndProc);
 
                 // Any failure in this native setup is swallowed so the browser setup below still
                 // runs.
@@ -262,7 +262,7 @@ namespace Obvaro.Desktop.Companion
                 // missed.
                 await Web.EnsureCoreWebView2Async(_cwv2env);
 
-                Web.CoreWebView2.Profile.PreferredColorScheme = Microsoft.Web.WebView2.Core.CoreWebView2PreferredColorScheme.Auto;
+                Web.CoreWebView2.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Auto;
                 Web.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
                 Web.CoreWebView2.LaunchingExternalUriScheme += (s, ev) =>
                 {
@@ -367,7 +367,7 @@ namespace Obvaro.Desktop.Companion
                         var root = doc.RootElement;
                         var type = root.GetProperty("type").GetString() ?? "log";
                         var args = root.GetProperty("args");
-                        var parts = new System.Collections.Generic.List<string>();
+                        var parts = new List<string>();
                         foreach (var arg in args.EnumerateArray())
                         {
                             if (arg.TryGetProperty("value", out var valProp)) parts.Add(valProp.ToString());
@@ -381,7 +381,7 @@ namespace Obvaro.Desktop.Companion
                         // throws, and the whole message is then dropped by the empty catch.
                         if (root.TryGetProperty("stackTrace", out var st) && st.TryGetProperty("callFrames", out var frames))
                         {
-                            var frameParts = new System.Collections.Generic.List<string>();
+                            var frameParts = new List<string>();
                             foreach (var frame in frames.EnumerateArray())
                             {
                                 var fn = frame.GetProperty("functionName").GetString() ?? "<anon>";
@@ -393,12 +393,12 @@ namespace Obvaro.Desktop.Companion
                         }
                         var logLevel = type.ToUpperInvariant() switch
                         {
-                            "LOG" => Obvaro.Desktop.Companion.Utils.LogLevel.Info,
-                            "WARNING" => Obvaro.Desktop.Companion.Utils.LogLevel.Warning,
-                            "ERROR" => Obvaro.Desktop.Companion.Utils.LogLevel.Error,
-                            "INFO" => Obvaro.Desktop.Companion.Utils.LogLevel.Info,
-                            "DEBUG" => Obvaro.Desktop.Companion.Utils.LogLevel.Verbose,
-                            _ => Obvaro.Desktop.Companion.Utils.LogLevel.Info
+                            "LOG" => LogLevel.Info,
+                            "WARNING" => LogLevel.Warning,
+                            "ERROR" => LogLevel.Error,
+                            "INFO" => LogLevel.Info,
+                            "DEBUG" => LogLevel.Verbose,
+                            _ => LogLevel.Info
                         };
                         var msg = string.Join(" ", parts);
                         if (!string.IsNullOrEmpty(stackInfo)) msg += $" | stack: {stackInfo}";
@@ -502,7 +502,7 @@ namespace Obvaro.Desktop.Companion
                         var filename = obj.GetProperty("filename").GetString() ?? "";
                         // The reply carries the caller's callbackId so the page can match it to
                         // its request; a cancelled dialog answers with an empty file.
-                        var file = await ((App)(App.Current)).getOpenFileName(filename);
+                        var file = await ((App)App.Current).getOpenFileName(filename);
 
                         var response = JsonSerializer.Serialize(new { 
                             callbackId, 
@@ -594,9 +594,9 @@ namespace Obvaro.Desktop.Companion
             if (_cwv2env == null) { return; }
             if (_previewWindow != null)
             {
-                if (_previewWindow.WindowState == System.Windows.WindowState.Minimized)
+                if (_previewWindow.WindowState == WindowState.Minimized)
                 {
-                    _previewWindow.WindowState = System.Windows.WindowState.Normal;
+                    _previewWindow.WindowState = WindowState.Normal;
                 }
                 _previewWindow.Activate();
                 _previewWindow.ReloadPreview();

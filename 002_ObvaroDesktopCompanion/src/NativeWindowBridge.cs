@@ -33,7 +33,7 @@ public class NativeWindowBridge
 
     public bool isMaximized()
     {
-        return TryGet(out var w) && w.WindowState == System.Windows.WindowState.Maximized;
+        return TryGet(out var w) && w.WindowState == WindowState.Maximized;
     }
     public string? dockingEdge()
     {
@@ -169,9 +169,9 @@ public class NativeWindowBridge
 
         // Posted rather than run inline so the script call returns first; the mouse capture is
         // released so the system move loop can take the mouse.
-        System.Threading.SynchronizationContext.Current!.Post(_ =>
+        SynchronizationContext.Current!.Post(_ =>
         {
-            var hwnd = GetHwnd(w!);
+            var hwnd = GetHwnd(w);
             ReleaseCapture();
             SendMessage(hwnd, WM_SYSCOMMAND, (IntPtr)(SC_MOVE | HT_CAPTION), IntPtr.Zero);
             lock (_lockObj)
@@ -192,9 +192,9 @@ public class NativeWindowBridge
         // Only left and right are accepted; anything else, including null, docks right.
         var dir = edge?.ToLowerInvariant() switch
         {
-            "left" => 0u,
-            "right" => 2u,
-            _ => 2u
+            "left" => ABE_LEFT,
+            "right" => ABE_RIGHT,
+            _ => ABE_RIGHT
         };
 
         w.Dispatcher.Invoke(() =>
@@ -249,11 +249,11 @@ public class NativeWindowBridge
         };
 
 
-        System.Threading.SynchronizationContext.Current!.Post(_ =>
+        SynchronizationContext.Current!.Post(_ =>
         {
-            var hwnd = GetHwnd(w!);
+            var hwnd = GetHwnd(w);
             ReleaseCapture();
-            SendMessage(hwnd, WM_SYSCOMMAND, (IntPtr)(NativeMethods.SC_SIZE | dir), IntPtr.Zero);
+            SendMessage(hwnd, WM_SYSCOMMAND, (IntPtr)(SC_SIZE | dir), IntPtr.Zero);
             lock (_lockObj)
             {
                 _resizing = false;

@@ -26,7 +26,7 @@ public partial class PreviewWindow : Window
             // Rounded corners are requested only on build 22000 and later, where this attribute is
             // accepted.
             var wcp = DWM_WINDOW_CORNER_PREFERENCE.DWMWCP_ROUND;
-            NativeMethods.DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, DWMWINDOWATTRIBUTE.DWMWA_WINDOW_CORNER_PREFERENCE, ref wcp, sizeof(int));
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, DWMWINDOWATTRIBUTE.DWMWA_WINDOW_CORNER_PREFERENCE, ref wcp, sizeof(int));
         }
     }
 
@@ -80,8 +80,7 @@ public partial class PreviewWindow : Window
             // WebView2's default handling.
             if (ev.Uri.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || ev.Uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
-                var lp = new System.Diagnostics.ProcessStartInfo { FileName = ev.Uri, UseShellExecute = true };
-                System.Diagnostics.Process.Start(lp);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = ev.Uri, UseShellExecute = true });
                 ev.Handled = true;
             }
         };

@@ -28,7 +28,7 @@ public class PreviewWindowBridge
 
     public bool isMaximized()
     {
-        return TryGet(out var w) && w.WindowState == System.Windows.WindowState.Maximized;
+        return TryGet(out var w) && w.WindowState == WindowState.Maximized;
     }
 
     public string? dockingEdge()
@@ -53,7 +53,7 @@ public class PreviewWindowBridge
         {
             return;
         }
-        w.Dispatcher.Invoke(() => w.WindowState = System.Windows.WindowState.Minimized);
+        w.Dispatcher.Invoke(() => w.WindowState = WindowState.Minimized);
     }
 
     public void maximize()
@@ -62,7 +62,7 @@ public class PreviewWindowBridge
         {
             return;
         }
-        w.Dispatcher.Invoke(() => w.WindowState = System.Windows.WindowState.Maximized);
+        w.Dispatcher.Invoke(() => w.WindowState = WindowState.Maximized);
     }
 
     public void restore()
@@ -71,7 +71,7 @@ public class PreviewWindowBridge
         {
             return;
         }
-        w.Dispatcher.Invoke(() => w.WindowState = System.Windows.WindowState.Normal);
+        w.Dispatcher.Invoke(() => w.WindowState = WindowState.Normal);
     }
 
     public void resizeTo(double width, double height)
@@ -139,7 +139,7 @@ public class PreviewWindowBridge
 
         // Posted so the script call returns before the modal move loop starts; capture is released
         // first so the system can track the drag.
-        System.Threading.SynchronizationContext.Current!.Post(_ =>
+        SynchronizationContext.Current!.Post(_ =>
         {
             var hwnd = GetHwnd(w);
             ReleaseCapture();
@@ -193,11 +193,11 @@ public class PreviewWindowBridge
             _ => 8
         };
 
-        System.Threading.SynchronizationContext.Current!.Post(_ =>
+        SynchronizationContext.Current!.Post(_ =>
         {
             var hwnd = GetHwnd(w);
             ReleaseCapture();
-            SendMessage(hwnd, WM_SYSCOMMAND, (IntPtr)(NativeMethods.SC_SIZE | dir), IntPtr.Zero);
+            SendMessage(hwnd, WM_SYSCOMMAND, (IntPtr)(SC_SIZE | dir), IntPtr.Zero);
             lock (_lockObj)
             {
                 _resizing = false;
