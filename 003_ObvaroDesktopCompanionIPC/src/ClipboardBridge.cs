@@ -44,32 +44,32 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     /// Both drop-effect formats are registered once per process; every instance compares incoming
     /// cfFormat values against these same ids.
     /// </summary>
-    private static readonly ushort _cfPreferredDropEffect = (ushort)ClipboardFormats.RegisterClipboardFormat("Preferred DropEffect");
-    private static readonly ushort _cfPerformedDropEffect = (ushort)ClipboardFormats.RegisterClipboardFormat("Performed DropEffect");
-    private static readonly ushort _cfObvaroClipboard = (ushort)ClipboardFormats.RegisterClipboardFormat("obvaro/Clipboard");
+    private static readonly ushort _cfPreferredDropEffect = (ushort)ClipboardFormats.RegisterClipboardFormat(ClipboardFormats.CFSTR_PREFERREDDROPEFFECT);
+    private static readonly ushort _cfPerformedDropEffect = (ushort)ClipboardFormats.RegisterClipboardFormat(ClipboardFormats.CFSTR_PERFORMEDDROPEFFECT);
+    private static readonly ushort _cfObvaroClipboard = (ushort)ClipboardFormats.RegisterClipboardFormat(ClipboardFormats.CFSTR_OBVARO_CLIPBOARD);
 
-    private static readonly ushort _cfFileDescriptorW = (ushort)ClipboardFormats.RegisterClipboardFormat("FileGroupDescriptorW");
-    private static readonly ushort _cfFileContents = (ushort)ClipboardFormats.RegisterClipboardFormat("FileContents");
+    private static readonly ushort _cfFileDescriptorW = (ushort)ClipboardFormats.RegisterClipboardFormat(ClipboardFormats.CFSTR_FILEDESCRIPTORW);
+    private static readonly ushort _cfFileContents = (ushort)ClipboardFormats.RegisterClipboardFormat(ClipboardFormats.CFSTR_FILECONTENTS);
     private static readonly ushort _cfFileNameA = (ushort)ClipboardFormats.RegisterClipboardFormat("FileName");
     private static readonly ushort _cfFileNameW = (ushort)ClipboardFormats.RegisterClipboardFormat("FileNameW");
 
     /// <summary>
     /// CF_HDROP is a predefined clipboard format, so it has a fixed id and is not registered.
     /// </summary>
-    private const ushort CfHDrop = 15;
+    private const ushort CfHDrop = ClipboardFormats.CF_HDROP;
 
-    private const uint GmemMoveable = 0x0002;
-    private const uint GmemZeroInit = 0x0040;
+    private const uint GmemMoveable = ClipboardFormats.GMEM_MOVEABLE;
+    private const uint GmemZeroInit = ClipboardFormats.GMEM_ZEROINIT;
 
     /// <summary>
     /// These flags tell the consumer which FILEDESCRIPTORW fields hold real values;
     /// BuildDescriptors sets only those it has data for.
     /// </summary>
-    private const uint FdAttributes = 0x00000004;
-    private const uint FdWritesTime = 0x00000020;
-    private const uint FdFileSize = 0x00000040;
-    private const uint FdProgressUi = 0x00004000;
-    private const uint FdUnicode = 0x80000000;
+    private const uint FdAttributes = (uint)ClipboardFormats.FileDescriptorFlags.Attributes;
+    private const uint FdWritesTime = (uint)ClipboardFormats.FileDescriptorFlags.WritesTime;
+    private const uint FdFileSize = (uint)ClipboardFormats.FileDescriptorFlags.FileSize;
+    private const uint FdProgressUi = (uint)ClipboardFormats.FileDescriptorFlags.ProgressUI;
+    private const uint FdUnicode = (uint)ClipboardFormats.FileDescriptorFlags.Unicode;
 
     // Read-side releaser for PERFORMEDDROPEFFECT — the drop target hands the medium to us.
     [DllImport("ole32.dll", EntryPoint = "ReleaseStgMedium")]
@@ -208,7 +208,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     public int DAdvise(ref COMTYPE.FORMATETC pFormatetc, COMTYPE.ADVF advf, COMTYPE.IAdviseSink adviseSink, out int connection)
     {
         connection = 0;
-        return unchecked((int)0x80040003);
+        return ClipboardFormats.OLE_E_ADVISENOTSUPPORTED;
     }
 
     public void DUnadvise(int connection)
@@ -218,7 +218,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     public int EnumDAdvise(out COMTYPE.IEnumSTATDATA enumAdvise)
     {
         enumAdvise = null!;
-        return unchecked((int)0x80040003);
+        return ClipboardFormats.OLE_E_ADVISENOTSUPPORTED;
     }
 
     public COMTYPE.IEnumFORMATETC EnumFormatEtc(COMTYPE.DATADIR direction)
@@ -288,7 +288,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     {
         formatOut = formatIn;
         formatOut.ptd = IntPtr.Zero;
-        return unchecked((int)0x80040064);
+        return ClipboardFormats.DV_E_FORMATETC;
     }
 
     public void GetData(ref COMTYPE.FORMATETC format, out COMTYPE.STGMEDIUM medium)
@@ -364,7 +364,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
                     }
                     else
                     {
-                        throw Marshal.GetExceptionForHR(unchecked((int)0x80040068))!;
+                        throw Marshal.GetExceptionForHR(ClipboardFormats.DV_E_LINDEX)!;
                     }
                 }
 
@@ -372,7 +372,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
                 if (!_tokensByAddress.TryGetValue(leaf.Address, out string? token))
                 {
                     Logger.Log.Error($"ClipboardBridge: contract violation — no token for address '{leaf.Address}' (leaf '{leaf.Name}'); stream-ctor validation should have made this impossible");
-                    throw Marshal.GetExceptionForHR(unchecked((int)0x80030005))!;
+                    throw Marshal.GetExceptionForHR(ClipboardFormats.STG_E_ACCESSDENIED)!;
                 }
 
                 // Each request gets a new stream, so every read starts from the first byte of the
@@ -393,12 +393,12 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
         }
 
         // Any format or medium not matched above ends here with an error HRESULT.
-        throw Marshal.GetExceptionForHR(unchecked((int)0x80040064))!;
+        throw Marshal.GetExceptionForHR(ClipboardFormats.DV_E_FORMATETC)!;
     }
 
     public void GetDataHere(ref COMTYPE.FORMATETC format, ref COMTYPE.STGMEDIUM medium)
     {
-        throw Marshal.GetExceptionForHR(unchecked((int)0x80040064))!;
+        throw Marshal.GetExceptionForHR(ClipboardFormats.DV_E_FORMATETC)!;
     }
 
     // Materialised paths, lazily built on first path-format request. Re-materialises if
@@ -427,7 +427,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
                 if (!_tokensByAddress.TryGetValue(leaf.Address, out string? token))
                 {
                     Logger.Log.Error($"ClipboardBridge: no token for address '{leaf.Address}' (leaf '{leaf.Name}') materialising path");
-                    throw Marshal.GetExceptionForHR(unchecked((int)0x80030005))!;
+                    throw Marshal.GetExceptionForHR(ClipboardFormats.STG_E_ACCESSDENIED)!;
                 }
 
                 string leafDir = Path.GetFullPath(Path.Combine(root, i.ToString()));
@@ -441,7 +441,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
                     || !string.Equals(Path.GetDirectoryName(dest), leafDir, StringComparison.OrdinalIgnoreCase))
                 {
                     Logger.Log.Error($"ClipboardBridge: leaf name '{leaf.Name}' (address '{leaf.Address}') is not a plain file name; cannot materialise path");
-                    throw Marshal.GetExceptionForHR(unchecked((int)0x80030005))!;
+                    throw Marshal.GetExceptionForHR(ClipboardFormats.STG_E_ACCESSDENIED)!;
                 }
 
                 Directory.CreateDirectory(leafDir);
@@ -495,37 +495,37 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
         {
             // Answers S_OK when HGLOBAL is accepted and DV_E_TYMED otherwise. An unknown format
             // falls through to DV_E_FORMATETC.
-            return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? 0 : unchecked((int)0x80040069);
+            return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
         }
 
         if (IsStreamMode)
         {
             if (cf == _cfFileDescriptorW)
             {
-                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? 0 : unchecked((int)0x80040069);
+                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
             }
 
             if (cf == _cfFileContents)
             {
-                return (format.tymed & COMTYPE.TYMED.TYMED_ISTREAM) != 0 ? 0 : unchecked((int)0x80040069);
+                return (format.tymed & COMTYPE.TYMED.TYMED_ISTREAM) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
             }
 
             if (PathFormatsAvailable && cf == CfHDrop)
             {
-                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? 0 : unchecked((int)0x80040069);
+                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
             }
 
             if (PathFormatsAvailable && (cf == _cfFileNameA || cf == _cfFileNameW) && _streamFiles.Count == 1)
             {
-                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? 0 : unchecked((int)0x80040069);
+                return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
             }
         }
         else if (cf == CfHDrop)
         {
-            return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? 0 : unchecked((int)0x80040069);
+            return (format.tymed & COMTYPE.TYMED.TYMED_HGLOBAL) != 0 ? ClipboardFormats.S_OK : ClipboardFormats.DV_E_TYMED;
         }
 
-        return unchecked((int)0x80040064);
+        return ClipboardFormats.DV_E_FORMATETC;
     }
 
     public void SetData(ref COMTYPE.FORMATETC formatIn, ref COMTYPE.STGMEDIUM medium, bool release)
@@ -574,7 +574,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
             return;
         }
 
-        throw Marshal.GetExceptionForHR(unchecked((int)0x80040064))!;
+        throw Marshal.GetExceptionForHR(ClipboardFormats.DV_E_FORMATETC)!;
     }
 
     // Single sink for paste:completed across all observed Windows-side codepaths
@@ -800,13 +800,13 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
             }
 
             // Returns S_FALSE when fewer formats were left than the caller asked for.
-            return fetched == celt ? 0 : 1; // S_OK / S_FALSE
+            return fetched == celt ? ClipboardFormats.S_OK : ClipboardFormats.S_FALSE;
         }
 
         public int Reset()
         {
             _index = 0;
-            return 0;
+            return ClipboardFormats.S_OK;
         }
 
         public int Skip(int celt)
@@ -814,7 +814,7 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
             // S_OK when all celt were skipped, even when that reaches the end.
             var skipped = Math.Min(celt, _formats.Count - _index);
             _index += skipped;
-            return skipped == celt ? 0 : 1;
+            return skipped == celt ? ClipboardFormats.S_OK : ClipboardFormats.S_FALSE;
         }
     }
 }

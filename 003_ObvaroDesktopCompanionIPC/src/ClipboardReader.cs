@@ -25,15 +25,15 @@ internal static class ClipboardReader
 {
     // FileGroupDescriptorW seul n'a pas de chemin local pour les fichiers virtuels Office —
     // la détection CF_HDROP suffit pour identifier un copier-coller de fichiers depuis l'explorateur.
-    private static readonly ushort _cfFileDescriptorW      = (ushort)ClipboardFormats.RegisterClipboardFormat("FileGroupDescriptorW");
+    private static readonly ushort _cfFileDescriptorW      = (ushort)RegisterClipboardFormat(CFSTR_FILEDESCRIPTORW);
     /// <summary>
     /// Registered names map to the same format id in every process, so these ids match what the
     /// file explorer and other apps use.
     /// </summary>
-    private static readonly ushort _cfPreferredDropEffect  = (ushort)ClipboardFormats.RegisterClipboardFormat("Preferred DropEffect");
-    private static readonly ushort _cfPerformedDropEffect  = (ushort)ClipboardFormats.RegisterClipboardFormat("Performed DropEffect");
-    private static readonly ushort _cfPasteSucceeded       = (ushort)ClipboardFormats.RegisterClipboardFormat("Paste Succeeded");
-    private static readonly ushort _cfObvaroClipboard    = (ushort)ClipboardFormats.RegisterClipboardFormat("obvaro/Clipboard");
+    private static readonly ushort _cfPreferredDropEffect  = (ushort)RegisterClipboardFormat(CFSTR_PREFERREDDROPEFFECT);
+    private static readonly ushort _cfPerformedDropEffect  = (ushort)RegisterClipboardFormat(CFSTR_PERFORMEDDROPEFFECT);
+    private static readonly ushort _cfPasteSucceeded       = (ushort)RegisterClipboardFormat(CFSTR_PASTESUCCEEDED);
+    private static readonly ushort _cfObvaroClipboard    = (ushort)RegisterClipboardFormat(CFSTR_OBVARO_CLIPBOARD);
 
     /// <summary>
     /// Frees the handle or interface in a STGMEDIUM returned by GetData, according to its tymed.
@@ -143,10 +143,10 @@ internal static class ClipboardReader
 
             // DROPEFFECT_MOVE (2) comme "Performed DropEffect" et comme "Paste Succeeded" : la
             // source supprime alors les originaux.
-            SetDword(dataObj, _cfPerformedDropEffect, 2u);
+            SetDword(dataObj, _cfPerformedDropEffect, (uint)DropEffect.Move);
             // "Performed DropEffect" is written before "Paste Succeeded", and both must be present
             // for the move to be recorded as complete.
-            SetDword(dataObj, _cfPasteSucceeded, 2u);
+            SetDword(dataObj, _cfPasteSucceeded, (uint)DropEffect.Move);
             return true;
         }
         finally
@@ -195,7 +195,7 @@ internal static class ClipboardReader
         try
         {
             // Only S_OK counts as present; any other HRESULT, or a COM exception, reads as absent.
-            return dataObj.QueryGetData(ref fmt) == 0;
+            return dataObj.QueryGetData(ref fmt) == S_OK;
         }
         catch
         {

@@ -25,7 +25,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
     /// <summary>
     /// The id matches the one ClipboardReader registers, since both use the same format name.
     /// </summary>
-    private static readonly ushort CfPerformedDropEffect = (ushort)RegisterClipboardFormat("Performed DropEffect");
+    private static readonly ushort CfPerformedDropEffect = (ushort)RegisterClipboardFormat(CFSTR_PERFORMEDDROPEFFECT);
 
     private readonly System.Runtime.InteropServices.ComTypes.IDataObject _inner;
     private readonly IDataObjectAsyncCapability? _innerAsync;
@@ -91,7 +91,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         // Extras match on format id alone, whatever tymed or aspect is requested.
         if (_extra.ContainsKey(cf))
         {
-            return 0; // S_OK
+            return S_OK;
         }
         return _inner.QueryGetData(ref format);
     }
@@ -115,7 +115,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         var formats = new List<System.Runtime.InteropServices.ComTypes.FORMATETC>();
         var one = new System.Runtime.InteropServices.ComTypes.FORMATETC[1];
         var fetched = new int[1];
-        while (inner.Next(1, one, fetched) == 0 && fetched[0] == 1)
+        while (inner.Next(1, one, fetched) == S_OK && fetched[0] == 1)
         {
             if (!_extra.ContainsKey((ushort)one[0].cfFormat)) formats.Add(one[0]);
         }
@@ -174,9 +174,8 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
             case System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL:
             {
                 var size = (int)GlobalSize(src.unionmember);
-                // 0x0042 is GMEM_MOVEABLE | GMEM_ZEROINIT. A moveable block must be locked to get
-                // its address.
-                var dst  = GlobalAlloc(0x0042, size); // GMEM_MOVEABLE | GMEM_ZEROINIT
+                // A moveable block must be locked to get its address.
+                var dst  = GlobalAlloc(GHND, size);
                 if (dst == IntPtr.Zero)
                 {
                     throw new OutOfMemoryException($"GlobalAlloc({size}) failed for format {cf}");
