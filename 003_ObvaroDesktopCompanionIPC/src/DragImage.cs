@@ -299,14 +299,14 @@ internal static class DragImage
     {
         var icons = new List<ImageSource?>();
         // Extensions compare case-insensitively, so ".PNG" and ".png" yield one layer.
-        var add = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in fileNames)
         {
             var ext = System.IO.Path.GetExtension(f);
             // Files without an extension share one ".dat" entry, matching the lookup in
             // LoadShellIcon.
             if (string.IsNullOrEmpty(ext)) ext = ".dat";
-            if (!add.Add(ext)) continue; // dedupe by extension
+            if (!seen.Add(ext)) continue; // dedupe by extension
             icons.Add(LoadShellIcon(f));
             if (icons.Count == 3) break;
         }

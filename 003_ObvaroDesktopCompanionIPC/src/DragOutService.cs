@@ -330,7 +330,7 @@ public class EPApp : IEndPoint
 
     public Delegate Handler => (string action) =>
     {
-        Obvaro.Desktop.Companion.Utils.Logger.Log.Info("Received request for app: " + action);
+        Log.Info("Received request for app: " + action);
         // The catch-all route can bind an empty action when only "/api/app/" is requested.
         if (string.IsNullOrEmpty(action))
             return Results.BadRequest(new { error = "action is required" });
@@ -342,7 +342,7 @@ public class EPApp : IEndPoint
         {
             // Showing the window touches WPF objects, so it runs synchronously on the dispatcher
             // thread before replying.
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 IEndPoint.App.ShowWindow();
             });

@@ -24,7 +24,7 @@ public class EPScanRun : IEndPoint
 	public Delegate Handler => async (HttpContext context) =>
 	{
 		using var reader = new StreamReader(context.Request.Body);
-		string body_ = await reader.ReadToEndAsync();
+		string body = await reader.ReadToEndAsync();
 
 		/* The body is optional: empty means the default request (remote-triggered,
 		 * every node). A body that is not JSON at all is an error. */
@@ -32,35 +32,34 @@ public class EPScanRun : IEndPoint
 		// Stays null when "scope" is absent or not an object, which the log shows as "all" and the
 		// bridge receives as no scope.
 		string? scopeJson = null;
-		if (!string.IsNullOrWhiteSpace(body_))
+		if (!string.IsNullOrWhiteSpace(body))
 		{
 			try
 			{
-				using var doc_ = JsonDocument.Parse(body_);
-				if (doc_.RootElement.TryGetProperty("trigger", out var trigger_) && trigger_.ValueKind == JsonValueKind.String)
+				using var doc = JsonDocument.Parse(body);
+				if (doc.RootElement.TryGetProperty("trigger", out var triggerElement) && triggerElement.ValueKind == JsonValueKind.String)
 				{
 					// A "trigger" that is present but not a string is ignored, so the default
 					// "Remote" stands.
-					trigger = trigger_.GetString() ?? trigger;
+					trigger = triggerElement.GetString() ?? trigger;
 				}
-				if (doc_.RootElement.TryGetProperty("scope", out var scope_) && scope_.ValueKind == JsonValueKind.Object)
+				if (doc.RootElement.TryGetProperty("scope", out var scopeElement) && scopeElement.ValueKind == JsonValueKind.Object)
 				{
 					// The scope object is passed on as raw JSON text, unparsed, so fields this
 					// endpoint never reads still reach the web app.
-					scopeJson = scope_.GetRawText();
+					scopeJson = scopeElement.GetRawText();
 				}
 			}
-			catch (JsonException ex_)
+			catch (JsonException ex)
 			{
-				Logger.Log.Error("EPScanRun: invalid JSON body: " + ex_.Message);
+				Logger.Log.Error("EPScanRun: invalid JSON body: " + ex.Message);
 				// Only a body that fails to parse is rejected; valid JSON of any shape, such as an
 				// array or a number, falls through with the defaults.
 				return Results.BadRequest(new { message = "Invalid JSON body" });
 			}
 		}
 
-		var log = Logger.Log;
-		log.Info($"Received request to run a scan (trigger={trigger}, scope={scopeJson ?? "all"})");
+		Logger.Log.Info($"Received request to run a scan (trigger={trigger}, scope={scopeJson ?? "all"})");
 		string outcome = await IEndPoint.Utils.runScan(trigger, scopeJson);
 
 		// The bridge reports a missing bridge through this sentinel string; any other outcome

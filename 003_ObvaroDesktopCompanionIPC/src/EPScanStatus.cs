@@ -29,20 +29,20 @@ public class EPScanStatus : IEndPoint
 
 		try
 		{
-			using var doc_ = JsonDocument.Parse(json);
-			var root_ = doc_.RootElement;
+			using var doc = JsonDocument.Parse(json);
+			var root = doc.RootElement;
 			// Only a JSON true counts as scanning; a missing flag, a string "true" or 1 all read
 			// as idle.
-			bool scanning_ = root_.TryGetProperty("isScanning", out var flag_) && flag_.ValueKind == JsonValueKind.True;
+			bool scanning = root.TryGetProperty("isScanning", out var flag) && flag.ValueKind == JsonValueKind.True;
 			// A stage or trigger that is absent or not a string is returned as null rather than
 			// failing the request.
-			string? stage_ = root_.TryGetProperty("stage", out var stage_el_) && stage_el_.ValueKind == JsonValueKind.String ? stage_el_.GetString() : null;
-			string? trigger_ = root_.TryGetProperty("trigger", out var trigger_el_) && trigger_el_.ValueKind == JsonValueKind.String ? trigger_el_.GetString() : null;
-			return Results.Json(new { success = true, bridgeAvailable = true, isScanning = scanning_, stage = stage_, trigger = trigger_ });
+			string? stage = root.TryGetProperty("stage", out var stageElement) && stageElement.ValueKind == JsonValueKind.String ? stageElement.GetString() : null;
+			string? trigger = root.TryGetProperty("trigger", out var triggerElement) && triggerElement.ValueKind == JsonValueKind.String ? triggerElement.GetString() : null;
+			return Results.Json(new { success = true, bridgeAvailable = true, isScanning = scanning, stage, trigger });
 		}
-		catch (JsonException ex_)
+		catch (JsonException ex)
 		{
-			Logger.Log.Error("EPScanStatus: unexpected snapshot from web app: " + ex_.Message);
+			Logger.Log.Error("EPScanStatus: unexpected snapshot from web app: " + ex.Message);
 			// Unreadable output gets the same idle answer as a missing bridge, so polling clients
 			// never see an error.
 			return Results.Json(new { success = true, bridgeAvailable = false, isScanning = false });

@@ -19,8 +19,7 @@ public class EPSettingsRefresh : IEndPoint
 	public string EndPoint => "/api/settings/refresh";
 	public Delegate Handler => async () =>
 	{
-		var log = Logger.Log;
-		log.Info("Received request to refresh automation settings");
+		Logger.Log.Info("Received request to refresh automation settings");
 
 		// The script result arrives JSON-encoded, so it is decoded to a plain string; a JSON null
 		// becomes "bridge_missing".

@@ -20,7 +20,7 @@ namespace Obvaro.Desktop.Companion.IPC
 
         internal static ScriptUtils Utils
         {
-            get => _scriptUtils ?? throw new InvalidOperationException("ScriptUtils not initialized. Call EndPoint.Init() first.");
+            get => _scriptUtils ?? throw new InvalidOperationException("ScriptUtils not initialized. Call IEndPoint.Init() first.");
         }
 
         EndPointType Type { get; }

@@ -101,12 +101,12 @@ public class LocalServer
             {
                 // Disposed on every path, so a busy port's failed Start leaks no socket. Exclusive
                 // use makes Start fail on a port that another socket holds.
-                using var l = new TcpListener(IPAddress.Loopback, port);
-                l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, true);
-                l.Start();
-                l.Stop();
-                l.Server.Close();
-                l.Server.Dispose();
+                using var probe = new TcpListener(IPAddress.Loopback, port);
+                probe.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, true);
+                probe.Start();
+                probe.Stop();
+                probe.Server.Close();
+                probe.Server.Dispose();
                 return port;
             }
             catch (SocketException)
@@ -130,7 +130,7 @@ public class LocalServer
 
             // Parse the origin and get all IP addresses for that hostname
             var originUri = new Uri(Origin);
-            var hostAddresses = System.Net.Dns.GetHostAddresses(originUri.Host);
+            var hostAddresses = Dns.GetHostAddresses(originUri.Host);
             var allowedOrigins = hostAddresses.Select(ip => $"{originUri.Scheme}://{ip}:{originUri.Port}").ToList();
             allowedOrigins.Add(Origin); // Keep original origin too
 
@@ -157,8 +157,7 @@ public class LocalServer
             // the app enters shutdown, abort every open /api/notifications
             // socket. This prevents graceful close-handshake hangs (up to 120 s)
             // during companion shutdown.
-            var appLifetime = _app.Lifetime.ApplicationStopping;
-            appLifetime.Register(() => NotificationBridge.AbortAll());
+            _app.Lifetime.ApplicationStopping.Register(() => NotificationBridge.AbortAll());
 
             _app.UseCors();
             _app.UseWebSockets();
@@ -348,7 +347,7 @@ public class LocalServer
             {
                 Log.Verbose($"Mapping endpoint {endPoint.Type} {endPoint.EndPoint}");
 
-                var builder_result = endPoint.Type switch
+                var endPointBuilder = endPoint.Type switch
                 {
                     EndPointType.Get => _app.MapGet(endPoint.EndPoint, endPoint.Handler),
                     EndPointType.Post => _app.MapPost(endPoint.EndPoint, endPoint.Handler),
@@ -358,7 +357,7 @@ public class LocalServer
 
                 if (endPoint.AllowAnonymous)
                 {
-                    builder_result.AllowAnonymous();
+                    endPointBuilder.AllowAnonymous();
                 }
             }
 

@@ -23,8 +23,8 @@ public interface IApp
 /// COM drop-source interface; PreserveSig returns HRESULTs directly instead of throwing.
 /// </summary>
 [ComImport]
-[GuidAttribute("00000121-0000-0000-C000-000000000046")]
-[InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIUnknown)]
+[Guid("00000121-0000-0000-C000-000000000046")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 interface IDropSource
 {
     [PreserveSig]

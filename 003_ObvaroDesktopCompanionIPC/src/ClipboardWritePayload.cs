@@ -66,7 +66,7 @@ internal class ClipboardWriteItem
 }
 
 /// <summary>
-/// Summary of one clipboard build. Only the fields are shown here; how they are filled is not.
+/// Summary of one clipboard build, as ClipboardBridgeFactory.BuildAsync reports it.
 /// </summary>
 internal readonly struct BridgeBuildResult
 {
