@@ -55,7 +55,7 @@ namespace Obvaro.Desktop.Companion.IPC
             ClipboardWritePayload payload,
             bool probeSizes = true,
             bool exposePathFormats = true,
-            System.Func<bool>? suppressPathWhenTrue = null)
+            Func<bool>? suppressPathWhenTrue = null)
         {
             // First run of a fresh process also does the one-time sweep of
             // stale obvaro-clip-* dirs from previous sessions.
@@ -147,7 +147,7 @@ namespace Obvaro.Desktop.Companion.IPC
                 {
                     Directory.CreateDirectory(folderLocalPath);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Companion.Utils.Logger.Log.Error($"ClipboardBridgeFactory: failed to create folder '{folderLocalPath}': {ex.Message}", ex);
                     failures++;
@@ -223,7 +223,7 @@ namespace Obvaro.Desktop.Companion.IPC
                         if (!string.IsNullOrEmpty(parentDir))
                             Directory.CreateDirectory(parentDir);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         Companion.Utils.Logger.Log.Error($"ClipboardBridgeFactory: failed to create parent dir for '{localPath}': {ex.Message}", ex);
                         failures++;
@@ -240,7 +240,7 @@ namespace Obvaro.Desktop.Companion.IPC
                     var relativePath = Path.GetRelativePath(Path.GetTempPath(), localPath);
                     ok = await IEndPoint.Utils.download(leaf.DownloadUrl!, relativePath);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Companion.Utils.Logger.Log.Error($"ClipboardBridgeFactory: download threw for leaf {idx} '{leaf.Name}': {ex.Message}", ex);
                     failures++;
@@ -267,7 +267,7 @@ namespace Obvaro.Desktop.Companion.IPC
                             File.Delete(finalPath);
                         File.Move(localPath, finalPath);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         Companion.Utils.Logger.Log.Verbose($"ClipboardBridgeFactory: rename '{localPath}' -> '{finalPath}' failed, using original: {ex.Message}");
                         // If the rename fails, the prefixed file is kept, so the paste shows
@@ -288,7 +288,7 @@ namespace Obvaro.Desktop.Companion.IPC
             if (topLevelPaths.Count == 0)
             {
                 Companion.Utils.Logger.Log.Error($"ClipboardBridgeFactory: no top-level entries materialized (failures={failures})");
-                throw new System.InvalidOperationException("All downloads failed");
+                throw new InvalidOperationException("All downloads failed");
             }
 
             // Return the bridge + result to the caller, which is responsible
@@ -324,13 +324,13 @@ namespace Obvaro.Desktop.Companion.IPC
                         if (info.LastWriteTimeUtc < cutoff)
                             info.Delete(true);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         Companion.Utils.Logger.Log.Verbose($"ClipboardBridgeFactory: could not remove stale temp '{dir}': {ex.Message}");
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Companion.Utils.Logger.Log.Verbose($"ClipboardBridgeFactory: temp-dir sweep failed: {ex.Message}");
             }
@@ -519,7 +519,7 @@ namespace Obvaro.Desktop.Companion.IPC
                 if (cl < 0) Companion.Utils.Logger.Log.Info($"ClipboardBridgeFactory: size probe '{displayName}' returned no Content-Length header");
                 return cl;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Companion.Utils.Logger.Log.Info($"ClipboardBridgeFactory: size probe '{displayName}' failed: {ex.Message}");
                 return -1;

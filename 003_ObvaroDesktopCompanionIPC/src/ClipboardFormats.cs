@@ -158,7 +158,7 @@ namespace Obvaro.Desktop.Companion.IPC
             var totalSize = 4 + descriptors.Count * stride;
             var hGlobal = GlobalAlloc(GHND, totalSize);
             if (hGlobal == IntPtr.Zero)
-                throw new System.OutOfMemoryException("GlobalAlloc failed for FILEGROUPDESCRIPTORW");
+                throw new OutOfMemoryException("GlobalAlloc failed for FILEGROUPDESCRIPTORW");
             var ptr = GlobalLock(hGlobal);
             try
             {
@@ -182,7 +182,7 @@ namespace Obvaro.Desktop.Companion.IPC
         {
             var hGlobal = GlobalAlloc(GHND, 4);
             if (hGlobal == IntPtr.Zero)
-                throw new System.OutOfMemoryException("GlobalAlloc failed for DWORD");
+                throw new OutOfMemoryException("GlobalAlloc failed for DWORD");
             var ptr = GlobalLock(hGlobal);
             try
             {
@@ -196,10 +196,10 @@ namespace Obvaro.Desktop.Companion.IPC
         {
             // The terminating null is added before encoding, so UTF-16 gives two zero bytes.
             // "C:\a" takes 10 bytes.
-            var bytes = System.Text.Encoding.Unicode.GetBytes(path + "\0");
+            var bytes = Encoding.Unicode.GetBytes(path + "\0");
             var hGlobal = GlobalAlloc(GHND, bytes.Length);
             if (hGlobal == IntPtr.Zero)
-                throw new System.OutOfMemoryException("GlobalAlloc failed for wide path");
+                throw new OutOfMemoryException("GlobalAlloc failed for wide path");
             var ptr = GlobalLock(hGlobal);
             try
             {
@@ -213,11 +213,11 @@ namespace Obvaro.Desktop.Companion.IPC
         {
             // Encoding.Default on .NET is UTF-8, not the system ANSI code page, so the code-page
             // provider supplies that page: its code page 0 is the system's.
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-            var bytes = System.Text.Encoding.GetEncoding(0).GetBytes(path + "\0");
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var bytes = Encoding.GetEncoding(0).GetBytes(path + "\0");
             var hGlobal = GlobalAlloc(GHND, bytes.Length);
             if (hGlobal == IntPtr.Zero)
-                throw new System.OutOfMemoryException("GlobalAlloc failed for ANSI path");
+                throw new OutOfMemoryException("GlobalAlloc failed for ANSI path");
             var ptr = GlobalLock(hGlobal);
             try
             {
@@ -232,10 +232,10 @@ namespace Obvaro.Desktop.Companion.IPC
             // No terminator is appended, so readers rely on the allocation size. GlobalSize may
             // round it up, and GHND zero-fills the extra bytes. An empty text still gets one
             // byte: a moveable block of size 0 is discarded and cannot be locked.
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            var bytes = Encoding.UTF8.GetBytes(text);
             var hGlobal = GlobalAlloc(GHND, Math.Max(bytes.Length, 1));
             if (hGlobal == IntPtr.Zero)
-                throw new System.OutOfMemoryException("GlobalAlloc failed for UTF8 bytes");
+                throw new OutOfMemoryException("GlobalAlloc failed for UTF8 bytes");
             var ptr = GlobalLock(hGlobal);
             try
             {

@@ -39,7 +39,7 @@ internal static class ClipboardReader
     /// Frees the handle or interface in a STGMEDIUM returned by GetData, according to its tymed.
     /// </summary>
     [DllImport("ole32.dll", EntryPoint = "ReleaseStgMedium")]
-    private static extern void ReleaseStgMedium(ref System.Runtime.InteropServices.ComTypes.STGMEDIUM medium);
+    private static extern void ReleaseStgMedium(ref STGMEDIUM medium);
 
     /// <summary>
     /// Checks formats in a fixed order, so exactly one origin is reported even when the clipboard
@@ -158,19 +158,19 @@ internal static class ClipboardReader
     /// <summary>
     /// Writes a 4-byte value as a TYMED_HGLOBAL under the given format.
     /// </summary>
-    private static void SetDword(System.Runtime.InteropServices.ComTypes.IDataObject dataObj, ushort cf, uint value)
+    private static void SetDword(IDataObject dataObj, ushort cf, uint value)
     {
-        var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
+        var fmt = new FORMATETC
         {
             cfFormat = (short)cf,
-            dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+            dwAspect = DVASPECT.DVASPECT_CONTENT,
             lindex = -1,
             ptd = IntPtr.Zero,
-            tymed = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed = TYMED.TYMED_HGLOBAL,
         };
-        var medium = new System.Runtime.InteropServices.ComTypes.STGMEDIUM
+        var medium = new STGMEDIUM
         {
-            tymed = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed = TYMED.TYMED_HGLOBAL,
             unionmember = BuildDword(value),
             pUnkForRelease = null,
         };
@@ -182,15 +182,15 @@ internal static class ClipboardReader
     // Helpers privés
     // -------------------------------------------------------------------------
 
-    private static bool HasFormat(System.Runtime.InteropServices.ComTypes.IDataObject dataObj, ushort cf)
+    private static bool HasFormat(IDataObject dataObj, ushort cf)
     {
-        var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
+        var fmt = new FORMATETC
         {
             cfFormat = (short)cf,
-            dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+            dwAspect = DVASPECT.DVASPECT_CONTENT,
             lindex   = -1,
             ptd      = IntPtr.Zero,
-            tymed    = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed    = TYMED.TYMED_HGLOBAL,
         };
         try
         {
@@ -207,15 +207,15 @@ internal static class ClipboardReader
     /// Maps "Preferred DropEffect" to "cut", "copy" or null; any failure while reading also yields
     /// null.
     /// </summary>
-    private static string? ReadOperation(System.Runtime.InteropServices.ComTypes.IDataObject dataObj)
+    private static string? ReadOperation(IDataObject dataObj)
     {
-        var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
+        var fmt = new FORMATETC
         {
             cfFormat = (short)_cfPreferredDropEffect,
-            dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+            dwAspect = DVASPECT.DVASPECT_CONTENT,
             lindex   = -1,
             ptd      = IntPtr.Zero,
-            tymed    = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed    = TYMED.TYMED_HGLOBAL,
         };
 
         if (dataObj.QueryGetData(ref fmt) != 0)
@@ -261,15 +261,15 @@ internal static class ClipboardReader
     }
 
     /// <summary>Lit un HGLOBAL UTF-8 (texte JSON) depuis le data object.</summary>
-    private static string? ReadHGlobalUtf8(System.Runtime.InteropServices.ComTypes.IDataObject dataObj, ushort cf)
+    private static string? ReadHGlobalUtf8(IDataObject dataObj, ushort cf)
     {
-        var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
+        var fmt = new FORMATETC
         {
             cfFormat = (short)cf,
-            dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+            dwAspect = DVASPECT.DVASPECT_CONTENT,
             lindex   = -1,
             ptd      = IntPtr.Zero,
-            tymed    = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed    = TYMED.TYMED_HGLOBAL,
         };
         // Unlike ReadOperation, a GetData failure here is not caught and reaches the caller.
         dataObj.GetData(ref fmt, out var medium);
@@ -300,16 +300,16 @@ internal static class ClipboardReader
     /// Lit les chemins d'un CF_HDROP et énumère les fichiers contenus.
     /// Les dossiers sont inclus avec leur arborescence relative préservée.
     /// </summary>
-    private static List<ClipboardExternalFile> ReadHDrop(System.Runtime.InteropServices.ComTypes.IDataObject dataObj)
+    private static List<ClipboardExternalFile> ReadHDrop(IDataObject dataObj)
     {
         var result = new List<ClipboardExternalFile>();
-        var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
+        var fmt = new FORMATETC
         {
             cfFormat = (short)CF_HDROP,
-            dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
+            dwAspect = DVASPECT.DVASPECT_CONTENT,
             lindex   = -1,
             ptd      = IntPtr.Zero,
-            tymed    = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+            tymed    = TYMED.TYMED_HGLOBAL,
         };
         dataObj.GetData(ref fmt, out var medium);
         try

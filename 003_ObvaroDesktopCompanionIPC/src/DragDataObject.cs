@@ -20,22 +20,22 @@ namespace Obvaro.Desktop.Companion.IPC;
 /// Les formats non-overridés (CF_HDROP, CF_UNICODETEXT, FileContents±N…) sont transparents
 /// et forwardés au WebView2 normalement.
 /// </summary>
-internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, IDataObjectAsyncCapability, IDisposable
+internal sealed class DragDataObject : IDataObject, IDataObjectAsyncCapability, IDisposable
 {
     /// <summary>
     /// The id matches the one ClipboardReader registers, since both use the same format name.
     /// </summary>
     private static readonly ushort CfPerformedDropEffect = (ushort)RegisterClipboardFormat(CFSTR_PERFORMEDDROPEFFECT);
 
-    private readonly System.Runtime.InteropServices.ComTypes.IDataObject _inner;
+    private readonly IDataObject _inner;
     private readonly IDataObjectAsyncCapability? _innerAsync;
     /// <summary>
     /// Holds the wrapper's own copies of the injected media, keyed by format id. It owns them until
     /// they are replaced or Dispose runs.
     /// </summary>
-    private readonly Dictionary<ushort, System.Runtime.InteropServices.ComTypes.STGMEDIUM> _extra = new();
+    private readonly Dictionary<ushort, STGMEDIUM> _extra = new();
 
-    public DragDataObject(System.Runtime.InteropServices.ComTypes.IDataObject inner)
+    public DragDataObject(IDataObject inner)
     {
         _inner      = inner;
         _innerAsync = inner as IDataObjectAsyncCapability;
@@ -45,7 +45,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
     /// Every format except "Performed DropEffect" is held locally and shadows the same format on
     /// the inner object.
     /// </summary>
-    public void SetData(ref System.Runtime.InteropServices.ComTypes.FORMATETC formatIn, ref System.Runtime.InteropServices.ComTypes.STGMEDIUM medium, bool release)
+    public void SetData(ref FORMATETC formatIn, ref STGMEDIUM medium, bool release)
     {
         var cf = (ushort)formatIn.cfFormat;
         // Laisse passer tel quel avec ownership transfert standard (le WebView2 prend, libère à la fin).
@@ -72,7 +72,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         }
     }
 
-    public void GetData(ref System.Runtime.InteropServices.ComTypes.FORMATETC format, out System.Runtime.InteropServices.ComTypes.STGMEDIUM medium)
+    public void GetData(ref FORMATETC format, out STGMEDIUM medium)
     {
         var cf = (ushort)format.cfFormat;
         if (_extra.TryGetValue(cf, out var stored))
@@ -85,7 +85,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         _inner.GetData(ref format, out medium);
     }
 
-    public int QueryGetData(ref System.Runtime.InteropServices.ComTypes.FORMATETC format)
+    public int QueryGetData(ref FORMATETC format)
     {
         var cf = (ushort)format.cfFormat;
         // Extras match on format id alone, whatever tymed or aspect is requested.
@@ -96,7 +96,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         return _inner.QueryGetData(ref format);
     }
 
-    public void GetDataHere(ref System.Runtime.InteropServices.ComTypes.FORMATETC format, ref System.Runtime.InteropServices.ComTypes.STGMEDIUM medium)
+    public void GetDataHere(ref FORMATETC format, ref STGMEDIUM medium)
     {
         _inner.GetDataHere(ref format, ref medium);
     }
@@ -105,15 +105,15 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
     /// Lists the inner object's formats and then the injected ones, each format once, so a target
     /// that enumerates rather than queries sees the injected formats too.
     /// </summary>
-    public System.Runtime.InteropServices.ComTypes.IEnumFORMATETC EnumFormatEtc(System.Runtime.InteropServices.ComTypes.DATADIR direction)
+    public IEnumFORMATETC EnumFormatEtc(DATADIR direction)
     {
         var inner = _inner.EnumFormatEtc(direction);
-        if (direction != System.Runtime.InteropServices.ComTypes.DATADIR.DATADIR_GET || _extra.Count == 0)
+        if (direction != DATADIR.DATADIR_GET || _extra.Count == 0)
         {
             return inner;
         }
-        var formats = new List<System.Runtime.InteropServices.ComTypes.FORMATETC>();
-        var one = new System.Runtime.InteropServices.ComTypes.FORMATETC[1];
+        var formats = new List<FORMATETC>();
+        var one = new FORMATETC[1];
         var fetched = new int[1];
         while (inner.Next(1, one, fetched) == S_OK && fetched[0] == 1)
         {
@@ -126,12 +126,12 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         return new ClipboardBridge.FormatEnumerator(formats);
     }
 
-    public int GetCanonicalFormatEtc(ref System.Runtime.InteropServices.ComTypes.FORMATETC formatIn, out System.Runtime.InteropServices.ComTypes.FORMATETC formatOut)
+    public int GetCanonicalFormatEtc(ref FORMATETC formatIn, out FORMATETC formatOut)
     {
         return _inner.GetCanonicalFormatEtc(ref formatIn, out formatOut);
     }
 
-    public int DAdvise(ref System.Runtime.InteropServices.ComTypes.FORMATETC pFormatetc, System.Runtime.InteropServices.ComTypes.ADVF advf, System.Runtime.InteropServices.ComTypes.IAdviseSink adviseSink, out int connection)
+    public int DAdvise(ref FORMATETC pFormatetc, ADVF advf, IAdviseSink adviseSink, out int connection)
     {
         return _inner.DAdvise(ref pFormatetc, advf, adviseSink, out connection);
     }
@@ -141,7 +141,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         _inner.DUnadvise(connection);
     }
 
-    public int EnumDAdvise(out System.Runtime.InteropServices.ComTypes.IEnumSTATDATA enumAdvise)
+    public int EnumDAdvise(out IEnumSTATDATA enumAdvise)
     {
         return _inner.EnumDAdvise(out enumAdvise);
     }
@@ -155,23 +155,23 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
         if (_innerAsync != null) _innerAsync.GetAsyncMode(out pfIsOpAsync);
         else pfIsOpAsync = false;
     }
-    public void StartOperation(System.Runtime.InteropServices.ComTypes.IBindCtx pbcReserved) => _innerAsync?.StartOperation(pbcReserved);
+    public void StartOperation(IBindCtx pbcReserved) => _innerAsync?.StartOperation(pbcReserved);
     public void InOperation(out bool pfInAsyncOp)
     {
         if (_innerAsync != null) _innerAsync.InOperation(out pfInAsyncOp);
         else pfInAsyncOp = false;
     }
-    public void EndOperation(int hResult, System.Runtime.InteropServices.ComTypes.IBindCtx pbcReserved, uint dwEffects) => _innerAsync?.EndOperation(hResult, pbcReserved, dwEffects);
+    public void EndOperation(int hResult, IBindCtx pbcReserved, uint dwEffects) => _innerAsync?.EndOperation(hResult, pbcReserved, dwEffects);
 
     /// <summary>
     /// Returns a medium the caller owns, with pUnkForRelease null, so ReleaseStgMedium frees it
     /// directly.
     /// </summary>
-    private static System.Runtime.InteropServices.ComTypes.STGMEDIUM DupMedium(ref System.Runtime.InteropServices.ComTypes.STGMEDIUM src, ushort cf)
+    private static STGMEDIUM DupMedium(ref STGMEDIUM src, ushort cf)
     {
         switch (src.tymed)
         {
-            case System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL:
+            case TYMED.TYMED_HGLOBAL:
             {
                 var size = (int)GlobalSize(src.unionmember);
                 // A moveable block must be locked to get its address.
@@ -195,15 +195,15 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
                     GlobalUnlock(src.unionmember);
                     GlobalUnlock(dst);
                 }
-                return new System.Runtime.InteropServices.ComTypes.STGMEDIUM
+                return new STGMEDIUM
                 {
-                    tymed          = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_HGLOBAL,
+                    tymed          = TYMED.TYMED_HGLOBAL,
                     unionmember    = dst,
                     pUnkForRelease = null,
                 };
             }
-            case System.Runtime.InteropServices.ComTypes.TYMED.TYMED_ISTREAM:
-            case System.Runtime.InteropServices.ComTypes.TYMED.TYMED_ISTORAGE:
+            case TYMED.TYMED_ISTREAM:
+            case TYMED.TYMED_ISTORAGE:
             {
                 if (src.unionmember != IntPtr.Zero)
                 {
@@ -211,7 +211,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
                     // Release that each side's ReleaseStgMedium makes.
                     Marshal.AddRef(src.unionmember);
                 }
-                return new System.Runtime.InteropServices.ComTypes.STGMEDIUM
+                return new STGMEDIUM
                 {
                     tymed          = src.tymed,
                     unionmember    = src.unionmember,
@@ -227,7 +227,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
                 {
                     throw new OutOfMemoryException($"OleDuplicateData failed for format {cf}");
                 }
-                return new System.Runtime.InteropServices.ComTypes.STGMEDIUM
+                return new STGMEDIUM
                 {
                     tymed          = src.tymed,
                     unionmember    = dup,
@@ -241,7 +241,7 @@ internal sealed class DragDataObject : System.Runtime.InteropServices.ComTypes.I
     private static extern IntPtr OleDuplicateData(IntPtr hSrc, ushort cfFormat, uint uiFlags);
 
     [DllImport("ole32.dll", EntryPoint = "ReleaseStgMedium")]
-    private static extern void ReleaseStgMedium(ref System.Runtime.InteropServices.ComTypes.STGMEDIUM medium);
+    private static extern void ReleaseStgMedium(ref STGMEDIUM medium);
 
     public void Dispose()
     {

@@ -30,7 +30,7 @@ namespace Obvaro.Desktop.Companion.IPC
         }
 
         // run WebView ops on its thread
-        static Task DispatchAsync(System.Func<Task> func)
+        static Task DispatchAsync(Func<Task> func)
         {
             // The caller's task completes only after the dispatched work finishes, and exceptions
             // thrown on the UI thread surface here instead of being lost.
@@ -42,7 +42,7 @@ namespace Obvaro.Desktop.Companion.IPC
                     await func();
                     tcs.SetResult();
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     tcs.SetException(e);
                 }
@@ -52,7 +52,7 @@ namespace Obvaro.Desktop.Companion.IPC
         }
 
         // run WebView ops on its thread
-        static Task<T> DispatchAsync<T>(System.Func<Task<T>> func)
+        static Task<T> DispatchAsync<T>(Func<Task<T>> func)
         {
             TaskCompletionSource<T> tcs = new();
             Application.Current.Dispatcher.InvokeAsync(async () =>
@@ -61,7 +61,7 @@ namespace Obvaro.Desktop.Companion.IPC
                 {
                     tcs.SetResult(await func());
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     tcs.SetException(e);
                 }
@@ -179,7 +179,7 @@ namespace Obvaro.Desktop.Companion.IPC
                 // download name, with path separators as '_', and may change the extension or add
                 // " (1)", so the name's start is compared.
                 var stem = Path.GetFileNameWithoutExtension(this.Filename.Replace('\\', '_').Replace('/', '_'));
-                if (_taken || !Path.GetFileName(e.ResultFilePath).StartsWith(stem, System.StringComparison.OrdinalIgnoreCase))
+                if (_taken || !Path.GetFileName(e.ResultFilePath).StartsWith(stem, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
