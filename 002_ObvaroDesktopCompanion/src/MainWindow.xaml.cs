@@ -92,7 +92,7 @@ namespace Obvaro.Desktop.Companion
             builder.Replace("@title@", Properties.Resources.ErrorPage_Title);
             // The error text names the start address and the WebView2 error status of the failed
             // navigation.
-            builder.Replace("@text@", $"{string.Format(Properties.Resources.ErrorPage_NavigationError, StartUri.ToString(), e.WebErrorStatus.ToString())}");
+            builder.Replace("@text@", string.Format(Properties.Resources.ErrorPage_NavigationError, StartUri.ToString(), e.WebErrorStatus.ToString()));
             builder.Replace("@url@", StartUri.ToString());
             builder.Replace("@reload@", Properties.Resources.ErrorPage_Reload);
 
