@@ -58,9 +58,6 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
     /// </summary>
     private const ushort CfHDrop = ClipboardFormats.CF_HDROP;
 
-    private const uint GmemMoveable = ClipboardFormats.GMEM_MOVEABLE;
-    private const uint GmemZeroInit = ClipboardFormats.GMEM_ZEROINIT;
-
     /// <summary>
     /// These flags tell the consumer which FILEDESCRIPTORW fields hold real values;
     /// BuildDescriptors sets only those it has data for.
@@ -671,8 +668,8 @@ internal class ClipboardBridge : COMTYPE.IDataObject, ClipboardFormats.IDataObje
         // DROPFILES is 20 bytes, and the path list starts right after it. For example, one path
         // "C:\a" becomes 4 chars, a NUL and a final NUL, which is 12 bytes, for a total of 32.
         int totalSize = 20 + bytes.Length; // DROPFILES = pFiles(4) + pt(8) + fNC(4) + fWide(4) + paths
-        // GMEM_ZEROINIT leaves every field not written below as zero.
-        IntPtr hGlobal = ClipboardFormats.GlobalAlloc(GmemMoveable | GmemZeroInit, totalSize);
+        // GHND's GMEM_ZEROINIT leaves every field not written below as zero.
+        IntPtr hGlobal = ClipboardFormats.GlobalAlloc(ClipboardFormats.GHND, totalSize);
         if (hGlobal == IntPtr.Zero)
         {
             throw new OutOfMemoryException("GlobalAlloc failed for CF_HDROP");
